@@ -458,10 +458,10 @@ namespace HotelTogether.Events
                 return false;
             }
 
-            // The room index is set before Spawn, so the leak carries it from the moment it is
-            // spawned.
-            leak.ServerInitialise(room.RoomIndex);
+            // The room index is a server NetworkVariable write, so it goes after Spawn (IsServer is
+            // false until then), as HotelRoom does for request props.
             networkObject.Spawn(true);
+            leak.ServerInitialise(room.RoomIndex);
 
             // A sink-repair request for the room, so the leak has immediate consequences.
             RequestDefinition cleaning = GameContent.Instance?.GetRequest(RequestType.RepairSink);

@@ -5,15 +5,6 @@ using UnityEngine;
 
 namespace HotelTogether.Hotel
 {
-    public enum MoneyKind
-    {
-        Revenue,
-        Tip,
-        Penalty,
-        OperatingCost,
-        Objective
-    }
-
     /// <summary>
     /// Shared hotel economy. Only the server changes values; every Server* mutator except
     /// ServerFillSave returns without effect on clients, who read the replicated variables.

@@ -4,7 +4,6 @@ using HotelTogether.Guests;
 using HotelTogether.Interaction;
 using HotelTogether.Player;
 using HotelTogether.UI;
-using HotelTogether.Utility;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

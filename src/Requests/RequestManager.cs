@@ -134,7 +134,7 @@ namespace HotelTogether.Requests
             // Removed before the room is told, so a lookup for this room no longer finds the
             // request.
             Active.RemoveAt(index);
-            RoomRegistry.Instance?.GetRoom(request.RoomIndex)?.ServerOnRequestEnded(request.Type, fulfilled: false);
+            RoomRegistry.Instance?.GetRoom(request.RoomIndex)?.ServerOnRequestEnded(request.Type, completed: false);
             RequestEventRpc(RequestEventKind.Failed, request.RoomIndex, request.Type);
         }
 
@@ -211,7 +211,7 @@ namespace HotelTogether.Requests
             }
             economy?.ServerRecordRequest(true);
 
-            RoomRegistry.Instance?.GetRoom(request.RoomIndex)?.ServerOnRequestEnded(request.Type, fulfilled: true);
+            RoomRegistry.Instance?.GetRoom(request.RoomIndex)?.ServerOnRequestEnded(request.Type, completed: true);
             RequestEventRpc(RequestEventKind.Completed, request.RoomIndex, request.Type);
         }
 

@@ -19,7 +19,7 @@ namespace HotelTogether.Rooms
     {
         [Header("Identity")]
         public int RoomIndex;
-        public readonly NetworkVariable<RoomState> State = new(RoomState.Empty, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+        public readonly NetworkVariable<RoomState> State = new(RoomState.Available, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         public readonly NetworkVariable<float> Cleanliness = new(100f, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         public readonly NetworkVariable<bool> Unlocked = new(true, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         public readonly NetworkVariable<int> CleanerCount = new(0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
@@ -42,7 +42,7 @@ namespace HotelTogether.Rooms
         public bool IsDirty => Cleanliness.Value < DirtyThreshold;
         public static float DirtyThreshold => GameContent.BalanceOrNull != null ? GameContent.BalanceOrNull.DirtyThreshold : 55f;
 
-        public bool CanAcceptGuest => Unlocked.Value && State.Value == RoomState.Empty && Occupant == null;
+        public bool CanAcceptGuest => Unlocked.Value && State.Value == RoomState.Available && Occupant == null;
         private readonly HashSet<ulong> _cleaners = new();
         private CarryableObject _spawnedProp;
         private bool _cleanNotificationSent;
@@ -140,7 +140,7 @@ namespace HotelTogether.Rooms
                 // Only a Dirty to Empty transition counts as a cleaned room and hands out laundry.
                 // This hands-out happens before the set is pruned again, so only players who were
                 // cleaning on this tick receive a towel.
-                if (old == RoomState.Dirty && next == RoomState.Empty)
+                if (old == RoomState.Dirty && next == RoomState.Available)
                 {
                     HotelEconomy.Instance?.ServerRecordRoomCleaned();
                     ServerGiveDirtyLaundryToCleaners();

@@ -2,7 +2,6 @@ using HotelTogether.Config;
 using HotelTogether.Core;
 using HotelTogether.Hotel;
 using HotelTogether.Progression;
-using HotelTogether.Staff;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

@@ -27,7 +27,7 @@ namespace HotelTogether.Shift
         public readonly NetworkVariable<int> ShiftNumber = new NetworkVariable<int>(1);
         public readonly NetworkVariable<double> PhaseEndTime = new NetworkVariable<double>(0d);
         public readonly NetworkVariable<ShiftStats> LastShiftStats = new NetworkVariable<ShiftStats>();
-        public readonly NetworkVariable<DayModifier> CurrentDay = new NetworkVariable<DayModifier>(DayModifier.Regular);
+        public readonly NetworkVariable<DayModifier> CurrentDay = new NetworkVariable<DayModifier>(DayModifier.Normal);
         public readonly NetworkVariable<ShiftObjective> PrimaryObjective = new NetworkVariable<ShiftObjective>();
         public readonly NetworkVariable<ShiftObjective> SecondaryObjective = new NetworkVariable<ShiftObjective>();
         public readonly NetworkVariable<int> LastOperatingCosts = new NetworkVariable<int>(0);

@@ -429,7 +429,7 @@ namespace HotelTogether.UI
             }
 
             var info = player.CurrentInfo;
-            bool hold = info.Mode != InteractionMode.Instant;
+            bool hold = info.Mode != InteractionMode.Press;
 
             // Hold mode is checked as well, because the same prompt text can switch between
             // instant and hold and needs a different prefix.
@@ -455,7 +455,7 @@ namespace HotelTogether.UI
 
             string slotA = ItemVisuals.GetDisplayName(player.Inventory.GetSlot(0));
             string slotB = ItemVisuals.GetDisplayName(player.Inventory.GetSlot(1));
-            string carried = player.CarriedType != ItemType.None
+            string carried = player.CarriedType != CarryableType.None
                 ? "   |   carrying " + ItemVisuals.GetDisplayName(player.CarriedType).ToLowerInvariant() + " (G to drop)"
                 : string.Empty;
             _inventoryText.text = "[1] " + slotA + "    [2] " + slotB + carried;

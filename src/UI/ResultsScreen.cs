@@ -66,10 +66,10 @@ namespace HotelTogether.UI
 
             // An objective of type None leaves its line blank, so the right column ends in empty
             // lines instead of a bogus entry.
-            string primary = shift.PrimaryObjective.Value.Type == ObjectiveType.None
+            string primary = shift.PrimaryObjective.Value.Type == ShiftObjectiveType.None
                 ? string.Empty
                 : (shift.PrimaryObjective.Value.Completed ? "[OK] " : "[--] ") + shift.PrimaryObjective.Value.Describe();
-            string secondary = shift.SecondaryObjective.Value.Type == ObjectiveType.None
+            string secondary = shift.SecondaryObjective.Value.Type == ShiftObjectiveType.None
                 ? string.Empty
                 : (shift.SecondaryObjective.Value.Completed ? "[OK] " : "[--] ") + shift.SecondaryObjective.Value.Describe();
 

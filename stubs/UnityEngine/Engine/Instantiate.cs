@@ -1,0 +1,141 @@
+// Stand-in for Unity's Object.Instantiate: a deep copy of a hierarchy with new component instances, serialized fields copied and references into the copied hierarchy remapped.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine
+{
+    internal static class Cloner
+    {
+        internal static Transform TransformOf(Object o) => o is GameObject g ? g.transform : o is Component c ? c.transform : null;
+
+        public static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
+        {
+            if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
+            GameObject sourceRoot = original is GameObject g ? g : (original as Component)?.gameObject;
+            if (sourceRoot == null) return CloneAsset(original);
+
+            if (!placed && parent == null && sourceRoot.transform.parentRef != null)
+            {
+                placed = true;
+                position = sourceRoot.transform.position;
+                rotation = sourceRoot.transform.rotation;
+            }
+
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var copies = new List<GameObject>();
+            var root = CopyHierarchy(sourceRoot, map, copies);
+            root.name = sourceRoot.name + "(Clone)";
+            foreach (var pair in map)
+            {
+                if (pair.Key is Component src && !(src is Transform)) CopyFields(src, pair.Value, map);
+            }
+
+            var t = root.transform;
+            if (parent != null)
+            {
+                t.parentRef = parent;
+                parent.children.Add(t);
+            }
+
+            if (placed)
+            {
+                t.position = position;
+                t.rotation = rotation;
+            }
+
+            foreach (var copy in copies) copy.building = false;
+            Engine.HierarchyChanged(root);
+            return map[original];
+        }
+
+        private static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map, List<GameObject> copies)
+        {
+            var copy = new GameObject(source.name) { building = true, tag = source.tag, layer = source.layer, isStatic = source.isStatic };
+            copy.active = source.active;
+            copies.Add(copy);
+            map[source] = copy;
+            if (source.transform is RectTransform) copy.AddComponent<RectTransform>();
+            copy.transform.CopyFrom(source.transform);
+            map[source.transform] = copy.transform;
+            foreach (var c in source.components)
+            {
+                if (c is Transform || c.destroyed) continue;
+                var nc = (Component)Activator.CreateInstance(c.GetType(), true);
+                if (c is Behaviour b) ((Behaviour)nc).enabledFlag = b.enabledFlag;
+                copy.Attach(nc);
+                map[c] = nc;
+            }
+
+            foreach (var child in source.transform.children)
+            {
+                var cc = CopyHierarchy(child.gameObject, map, copies);
+                cc.transform.parentRef = copy.transform;
+                copy.transform.children.Add(cc.transform);
+            }
+
+            return copy;
+        }
+
+        /// <summary>ScriptableObjects, materials and other assets: a new instance with the serialized fields copied.</summary>
+        private static Object CloneAsset(Object original)
+        {
+            Object copy;
+            if (original is Material m) copy = new Material(m);
+            else
+            {
+                var ctor = original.GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                copy = ctor != null ? (Object)ctor.Invoke(null) : (Object)RuntimeHelpers.GetUninitializedObject(original.GetType());
+                CopyFields(original, copy, new Dictionary<Object, Object>());
+            }
+
+            copy.name = original.name + "(Clone)";
+            if (copy is ScriptableObject so) ScriptableObject.Created(so);
+            return copy;
+        }
+
+        private static void CopyFields(object source, object target, Dictionary<Object, Object> map)
+        {
+            foreach (var f in JsonUtility.SerializedFields(source.GetType()))
+            {
+                f.SetValue(target, CopyValue(f.GetValue(source), f.GetValue(target), map));
+            }
+        }
+
+        private static object CopyValue(object value, object existing, Dictionary<Object, Object> map)
+        {
+            switch (value)
+            {
+                case null:
+                    return null;
+                case Object o:
+                    return map.TryGetValue(o, out var mapped) ? mapped : o;
+                case string _:
+                    return value;
+                case Array array:
+                    var newArray = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
+                    for (int i = 0; i < array.Length; i++) newArray.SetValue(CopyValue(array.GetValue(i), null, map), i);
+                    return newArray;
+                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                    var newList = (IList)Activator.CreateInstance(value.GetType());
+                    foreach (var item in list) newList.Add(CopyValue(item, null, map));
+                    return newList;
+            }
+
+            var type = value.GetType();
+            if (type.IsPrimitive || type.IsEnum || type == typeof(decimal)) return value;
+            if (type.IsValueType)
+            {
+                var boxed = RuntimeHelpers.GetObjectValue(value);
+                CopyFields(value, boxed, map);
+                return boxed;
+            }
+
+            var target = existing ?? RuntimeHelpers.GetUninitializedObject(type);
+            CopyFields(value, target, map);
+            return target;
+        }
+    }
+}

@@ -1,0 +1,467 @@
+// Stand-in for Unity's engine services: Debug (console), Application, PlayerPrefs (a JSON file), Resources (JSON beside the program), settings statics, enums and attributes.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum StackTraceLogType { None, ScriptOnly, Full }
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, LinuxServer = 43 }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
+    public enum CursorLockMode { None, Locked, Confined }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+
+    public static class Debug
+    {
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
+        public static bool isDebugBuild => false;
+#endif
+
+        public static bool developerConsoleVisible { get; set; }
+
+        private static void Write(LogType type, object message, Object context)
+        {
+            string text = message?.ToString() ?? "Null";
+            string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "Warning: " : "Error: ";
+            Console.WriteLine(prefix + text);
+            Application.RaiseLog(text, type == LogType.Exception || type == LogType.Error ? Environment.StackTrace : "", type);
+        }
+
+        public static void Log(object message) => Write(LogType.Log, message, null);
+        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), context);
+        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+        public static void LogError(object message) => Write(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
+        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
+
+        public static void Assert(bool condition)
+        {
+            if (!condition) Write(LogType.Assert, "Assertion failed", null);
+        }
+
+        public static void Assert(bool condition, object message)
+        {
+            if (!condition) Write(LogType.Assert, message, null);
+        }
+
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
+    }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        private static bool quitInProgress;
+
+        public static string version => "0.1.0";
+        public static string unityVersion => "6000.0.0f1 (stand-in)";
+        public static string productName => "Hotel Together";
+        public static string companyName => "Hotel Together";
+        public static string identifier => "com.hoteltogether.game";
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static bool isEditor => false;
+        public static bool isPlaying => true;
+        public static bool isMobilePlatform => false;
+        public static bool isFocused { get; set; } = true;
+        public static bool isBatchMode => Environment.GetCommandLineArgs().Any(a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; }
+        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string temporaryCachePath => Path.GetTempPath();
+
+        /// <summary>HOTEL_TOGETHER_DATA if set, else ~/.local/share/HotelTogether (created).</summary>
+        public static string persistentDataPath
+        {
+            get
+            {
+                string path = Environment.GetEnvironmentVariable("HOTEL_TOGETHER_DATA");
+                if (string.IsNullOrEmpty(path))
+                {
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "HotelTogether");
+                }
+
+                Directory.CreateDirectory(path);
+                return path;
+            }
+        }
+
+        /// <summary>Stand-in only: set once Quit has been called; the player ends its loop when it sees it.</summary>
+        public static bool QuitRequested { get; internal set; }
+
+        /// <summary>Stand-in only: the exit code given to Quit.</summary>
+        public static int ExitCode { get; private set; }
+
+        public static event Func<bool> wantsToQuit;
+        public static event Action quitting;
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+
+        public static void Quit() => Quit(0);
+
+        /// <summary>Asks wantsToQuit (any false cancels); then sends OnApplicationQuit to live scripts, raises quitting, saves PlayerPrefs and sets QuitRequested.</summary>
+        public static void Quit(int exitCode)
+        {
+            if (quitInProgress || QuitRequested) return;
+            if (wantsToQuit != null)
+            {
+                foreach (Func<bool> ask in wantsToQuit.GetInvocationList())
+                {
+                    if (!ask()) return;
+                }
+            }
+
+            ExitCode = exitCode;
+            quitInProgress = true;
+            try
+            {
+                foreach (var b in Engine.Find<MonoBehaviour>(true).ToList()) Messages.Call(b, Messages.Of(b.GetType()).OnApplicationQuit);
+                quitting?.Invoke();
+                PlayerPrefs.Save();
+            }
+            finally
+            {
+                quitInProgress = false;
+                QuitRequested = true;
+            }
+        }
+
+        public static void OpenURL(string url) { }
+
+        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
+
+        public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.ScriptOnly;
+
+        internal static void RaiseLog(string condition, string stackTrace, LogType type)
+        {
+            if (Engine.OnLoopThread) logMessageReceived?.Invoke(condition, stackTrace, type);
+            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+        }
+    }
+
+    public static class PlayerPrefs
+    {
+        private static Dictionary<string, object> values;
+        private static readonly object gate = new object();
+
+        private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+
+        private static Dictionary<string, object> Values
+        {
+            get
+            {
+                if (values != null) return values;
+                values = new Dictionary<string, object>();
+                if (!File.Exists(FilePath)) return values;
+                try
+                {
+                    using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
+                    foreach (var p in doc.RootElement.GetProperty("ints").EnumerateObject()) values[p.Name] = p.Value.GetInt32();
+                    foreach (var p in doc.RootElement.GetProperty("floats").EnumerateObject()) values[p.Name] = p.Value.GetSingle();
+                    foreach (var p in doc.RootElement.GetProperty("strings").EnumerateObject()) values[p.Name] = p.Value.GetString();
+                }
+                catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is InvalidOperationException || e is FormatException)
+                {
+                    Debug.LogWarning("PlayerPrefs: could not read " + FilePath + ": " + e.Message);
+                }
+
+                return values;
+            }
+        }
+
+        private static T Get<T>(string key, T defaultValue)
+        {
+            lock (gate) return Values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
+        }
+
+        private static void Set(string key, object value)
+        {
+            lock (gate) Values[key] = value;
+        }
+
+        public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
+        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
+        public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
+        public static void SetInt(string key, int value) => Set(key, value);
+        public static void SetFloat(string key, float value) => Set(key, value);
+        public static void SetString(string key, string value) => Set(key, value);
+
+        public static bool HasKey(string key)
+        {
+            lock (gate) return Values.ContainsKey(key);
+        }
+
+        public static void DeleteKey(string key)
+        {
+            lock (gate) Values.Remove(key);
+        }
+
+        public static void DeleteAll()
+        {
+            lock (gate) Values.Clear();
+        }
+
+        /// <summary>Writes every key to PlayerPrefs.json in Application.persistentDataPath.</summary>
+        public static void Save()
+        {
+            lock (gate)
+            {
+                var doc = new Dictionary<string, Dictionary<string, object>>
+                {
+                    ["ints"] = Values.Where(p => p.Value is int).ToDictionary(p => p.Key, p => p.Value),
+                    ["floats"] = Values.Where(p => p.Value is float).ToDictionary(p => p.Key, p => p.Value),
+                    ["strings"] = Values.Where(p => p.Value is string).ToDictionary(p => p.Key, p => p.Value),
+                };
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true }));
+            }
+        }
+
+        internal static void Unload()
+        {
+            lock (gate) values = null;
+        }
+    }
+
+    public class TextAsset : Object
+    {
+        public TextAsset() : this("") { }
+
+        public TextAsset(string text)
+        {
+            this.text = text;
+        }
+
+        public string text { get; }
+        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
+        public override string ToString() => text;
+    }
+
+    public static class Resources
+    {
+        private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+
+        /// <summary>Reads Resources/&lt;path&gt;.json beside the program into a new T (TextAsset: the file's text, any extension); null if missing.</summary>
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            string file = Path.Combine(Root, path + ".json");
+            if (systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object))
+            {
+                string dir = Path.GetDirectoryName(Path.Combine(Root, path));
+                string any = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*").OrderBy(f => f).FirstOrDefault() : null;
+                return any == null ? null : new TextAsset(File.ReadAllText(any)) { name = Path.GetFileName(path) };
+            }
+
+            return File.Exists(file) ? Read(file, systemTypeInstance) : null;
+        }
+
+        private static Object Read(string file, Type type)
+        {
+            var obj = (Object)JsonUtility.FromJson(File.ReadAllText(file), type);
+            if (obj != null) obj.name = Path.GetFileNameWithoutExtension(file);
+            return obj;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
+
+        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        {
+            string dir = Path.Combine(Root, path);
+            if (!Directory.Exists(dir)) return Array.Empty<Object>();
+            if (systemTypeInstance == typeof(TextAsset))
+            {
+                return Directory.GetFiles(dir).OrderBy(f => f).Select(f => (Object)new TextAsset(File.ReadAllText(f)) { name = Path.GetFileNameWithoutExtension(f) }).ToArray();
+            }
+
+            return Directory.GetFiles(dir, "*.json").OrderBy(f => f).Select(f => Read(f, systemTypeInstance)).ToArray();
+        }
+
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)Activator.CreateInstance(typeof(T), true);
+
+        public static void UnloadAsset(Object assetToUnload) { }
+    }
+
+    public static class QualitySettings
+    {
+        public static string[] names { get; } = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
+        private static int level = 3;
+
+        public static int GetQualityLevel() => level;
+        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
+
+        public static int vSyncCount { get; set; } = 1;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static int pixelLightCount { get; set; } = 4;
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+
+        public static Resolution[] resolutions { get; } =
+        {
+            new Resolution { width = 1280, height = 720, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
+            new Resolution { width = 1600, height = 900, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
+            new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
+        };
+
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreenMode = fullscreenMode;
+        }
+
+        public static void SetResolution(int width, int height, bool fullscreen) =>
+            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
+    }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+    }
+
+    // ---- attributes ----
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class SerializeField : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class HideInInspector : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public class HeaderAttribute : Attribute
+    {
+        public readonly string header;
+        public HeaderAttribute(string header) => this.header = header;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class TooltipAttribute : Attribute
+    {
+        public readonly string tooltip;
+        public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class RangeAttribute : Attribute
+    {
+        public readonly float min;
+        public readonly float max;
+
+        public RangeAttribute(float min, float max)
+        {
+            this.min = min;
+            this.max = max;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class MinAttribute : Attribute
+    {
+        public readonly float min;
+        public MinAttribute(float min) => this.min = min;
+    }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public class TextAreaAttribute : Attribute
+    {
+        public readonly int minLines;
+        public readonly int maxLines;
+
+        public TextAreaAttribute() : this(3, 3) { }
+
+        public TextAreaAttribute(int minLines, int maxLines)
+        {
+            this.minLines = minLines;
+            this.maxLines = maxLines;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public class SpaceAttribute : Attribute
+    {
+        public readonly float height;
+        public SpaceAttribute() : this(8f) { }
+        public SpaceAttribute(float height) => this.height = height;
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class CreateAssetMenuAttribute : Attribute
+    {
+        public string menuName { get; set; }
+        public string fileName { get; set; }
+        public int order { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public Type m_Type1;
+        public Type m_Type2;
+
+        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
+
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
+
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) =>
+            m_Type2 = requiredComponent3;
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DisallowMultipleComponent : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ExecuteAlways : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) => this.order = order;
+        public int order { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
+        public RuntimeInitializeLoadType loadType { get; set; }
+    }
+}

@@ -1,0 +1,76 @@
+// Stand-in for Netcode for GameObjects NetworkConfig, NetworkPrefabs, NetworkClient, NetworkSpawnManager and NetworkTime.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    [Serializable]
+    public class NetworkConfig
+    {
+        public NetworkTransport NetworkTransport;
+        public GameObject PlayerPrefab;
+        public NetworkPrefabs Prefabs = new NetworkPrefabs();
+        public bool ConnectionApproval;
+        public byte[] ConnectionData = Array.Empty<byte>();
+        public uint TickRate = 30;
+    }
+
+    [Serializable]
+    public class NetworkPrefab
+    {
+        public GameObject Prefab;
+    }
+
+    /// <summary>The registered prefabs. Nothing is synchronised, so the list is only kept.</summary>
+    [Serializable]
+    public class NetworkPrefabs
+    {
+        private readonly List<NetworkPrefab> prefabs = new List<NetworkPrefab>();
+
+        public IReadOnlyList<NetworkPrefab> Prefabs => prefabs;
+
+        public bool Add(NetworkPrefab networkPrefab)
+        {
+            prefabs.Add(networkPrefab);
+            return true;
+        }
+    }
+
+    public class NetworkClient
+    {
+        public ulong ClientId;
+        public NetworkObject PlayerObject;
+    }
+
+    public class NetworkSpawnManager
+    {
+        public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
+
+        private readonly NetworkManager networkManager;
+        private ulong nextNetworkObjectId = 1;
+
+        internal NetworkSpawnManager(NetworkManager networkManager)
+        {
+            this.networkManager = networkManager;
+        }
+
+        internal ulong NextNetworkObjectId() => nextNetworkObjectId++;
+
+        public NetworkObject GetPlayerNetworkObject(ulong clientId) =>
+            networkManager.ConnectedClients.TryGetValue(clientId, out NetworkClient client) ? client.PlayerObject : null;
+    }
+
+    public struct NetworkTime
+    {
+        public NetworkTime(uint tickRate, double timeSec)
+        {
+            TickRate = tickRate;
+            Time = timeSec;
+        }
+
+        public uint TickRate { get; }
+        public double Time { get; }
+        public float TimeAsFloat => (float)Time;
+    }
+}
