@@ -192,8 +192,9 @@ namespace HotelTogether.UI
         }
 
         /// <summary>
-        /// Runs every frame and rebuilds button state, status text and account label from scratch,
-        /// so any change made to them elsewhere is overwritten on the next tick.
+        /// Runs every frame and rebuilds button state and account label from scratch, so any change
+        /// made to them elsewhere is overwritten on the next tick; the status text only when the
+        /// session flow or session has something to show.
         /// </summary>
         public override void Tick()
         {
@@ -229,9 +230,10 @@ namespace HotelTogether.UI
             // A non-empty flow status wins over the session's last message. Because this runs
             // every tick, it also replaces any text written by login, register or the join-code
             // hint as soon as the flow or session has something to show.
-            _statusText.text = flow != null && !string.IsNullOrEmpty(flow.StatusText)
+            string status = flow != null && !string.IsNullOrEmpty(flow.StatusText)
                 ? flow.StatusText
                 : (session != null ? session.LastMessage : string.Empty);
+            if (!string.IsNullOrEmpty(status)) _statusText.text = status;
 
             if (_environmentText != null)
             {

@@ -95,7 +95,7 @@ namespace HotelTogether.UI
                     Description = description,
                     Cost = cost,
                     Buy = buy,
-                    BuyLabel = buy.GetComponentInChildren<Text>(),
+                    BuyLabel = buy.GetComponentInChildren<Text>(true),
                 });
             }
 
