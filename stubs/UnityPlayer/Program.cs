@@ -19,14 +19,7 @@ namespace UnityPlayer
     {
         public static int Main(string[] args)
         {
-            Engine.InstallSyncContext();
-            var game = typeof(BuildInfo).Assembly;
-            Engine.RunRuntimeInitializeMethods(game, RuntimeInitializeLoadType.SubsystemRegistration,
-                RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen,
-                RuntimeInitializeLoadType.BeforeSceneLoad);
-            BootScene.Load();
-            Engine.RunRuntimeInitializeMethods(game, RuntimeInitializeLoadType.AfterSceneLoad);
-
+            Boot();
             bool headless = args.Any(a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase) ||
                                           string.Equals(a, "-server", StringComparison.OrdinalIgnoreCase));
             var loop = new FrameLoop(headless ? null : Console.In);
@@ -39,6 +32,18 @@ namespace UnityPlayer
             Console.Out.Flush();
             return Application.ExitCode;
         }
+
+        /// <summary>What the player does before its first frame: the start-up methods around loading the boot scene.</summary>
+        public static void Boot()
+        {
+            Engine.InstallSyncContext();
+            var game = typeof(BuildInfo).Assembly;
+            Engine.RunRuntimeInitializeMethods(game, RuntimeInitializeLoadType.SubsystemRegistration,
+                RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen,
+                RuntimeInitializeLoadType.BeforeSceneLoad);
+            BootScene.Load();
+            Engine.RunRuntimeInitializeMethods(game, RuntimeInitializeLoadType.AfterSceneLoad);
+        }
     }
 
     /// <summary>Steps the engine at its frame time, sleeping to keep real time, and runs queued commands between frames.</summary>
@@ -46,15 +51,18 @@ namespace UnityPlayer
     {
         private readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         private readonly Stopwatch clock = Stopwatch.StartNew();
-        private readonly Commands commands;
+        /// <summary>False runs frames back to back without sleeping (scripted tries and tests).</summary>
+        public bool RealTime = true;
         private volatile bool inputEnded;
         private volatile bool signalled;
         private bool signalHandled;
         private double due;
 
+        public Commands Commands { get; }
+
         public FrameLoop(TextReader input)
         {
-            commands = new Commands(this, Console.IsInputRedirected);
+            Commands = new Commands(this, Console.IsInputRedirected);
             if (input == null)
             {
                 return;
@@ -91,7 +99,7 @@ namespace UnityPlayer
             {
                 if (lines.TryDequeue(out string line))
                 {
-                    commands.Execute(line);
+                    Commands.Execute(line);
                     continue;
                 }
 
@@ -129,7 +137,7 @@ namespace UnityPlayer
             Engine.Step();
             due += Engine.FrameTime;
             double wait = due - clock.Elapsed.TotalSeconds;
-            if (wait > 0)
+            if (wait > 0 && RealTime)
             {
                 Thread.Sleep(TimeSpan.FromSeconds(wait));
             }
