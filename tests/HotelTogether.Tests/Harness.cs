@@ -29,6 +29,8 @@ namespace HotelTogether.Tests
             Environment.SetEnvironmentVariable("HOTEL_TOGETHER_DATA", DataDir);
             Engine.Reset();
             ServiceFactory.Reset();
+            // A new run reads its settings again (GameSettings loads once per process).
+            typeof(GameSettings).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             UnityPlayer.Program.Boot();
             Loop = new FrameLoop(null) { RealTime = false };
             Loop.Frame();
@@ -148,7 +150,13 @@ namespace HotelTogether.Tests
             var clock = Stopwatch.StartNew();
             while (!Output.Contains(text))
             {
-                Assert.False(clock.Elapsed.TotalSeconds > seconds || process.HasExited, "no '" + text + "' in:\n" + Output);
+                if (process.HasExited)
+                {
+                    process.WaitForExit();
+                    Assert.True(Output.Contains(text), "no '" + text + "' in:\n" + Output);
+                    return;
+                }
+                Assert.False(clock.Elapsed.TotalSeconds > seconds, "no '" + text + "' in:\n" + Output);
                 System.Threading.Thread.Sleep(50);
             }
         }

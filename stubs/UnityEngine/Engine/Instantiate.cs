@@ -9,8 +9,6 @@ namespace UnityEngine
 {
     internal static class Cloner
     {
-        internal static Transform TransformOf(Object o) => o is GameObject g ? g.transform : o is Component c ? c.transform : null;
-
         public static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -53,7 +51,7 @@ namespace UnityEngine
 
         private static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map, List<GameObject> copies)
         {
-            var copy = new GameObject(source.name) { building = true, tag = source.tag, layer = source.layer, isStatic = source.isStatic };
+            var copy = new GameObject(source.name) { building = true, tag = source.tag, layer = source.layer };
             copy.active = source.active;
             copies.Add(copy);
             map[source] = copy;

@@ -160,13 +160,6 @@ namespace UnityEngine
             return obj;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            using var doc = Parse(json);
-            ReadInto(doc.RootElement, objectToOverwrite);
-        }
-
         /// <summary>Bad JSON throws ArgumentException, as Unity's parser does.</summary>
         private static JsonDocument Parse(string json)
         {

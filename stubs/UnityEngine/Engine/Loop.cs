@@ -11,15 +11,10 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
-        public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static double unscaledTimeAsDouble { get; internal set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
 
@@ -50,12 +45,10 @@ namespace UnityEngine
         {
             if (syncContext == null || SynchronizationContext.Current != syncContext) InstallSyncContext();
             Pump();
-            Time.unscaledDeltaTime = FrameTime;
             Time.deltaTime = FrameTime * Time.timeScale;
             Time.timeAsDouble += Time.deltaTime;
             Time.unscaledTimeAsDouble += FrameTime;
             Time.realtimeSinceStartupAsDouble += FrameTime;
-            Time.frameCount++;
             InputSystem.Keyboard.current.NextFrame();
             InputSystem.Mouse.current.NextFrame();
 
@@ -72,13 +65,6 @@ namespace UnityEngine
             RunPhase(list, m => m.Update);
             RunPhase(Sorted(), m => m.LateUpdate);
             ProcessDestroys();
-        }
-
-        /// <summary>Steps frames until the given seconds of game time have passed.</summary>
-        public static void Run(float seconds)
-        {
-            double end = Time.unscaledTimeAsDouble + seconds - FrameTime * 0.001;
-            while (Time.unscaledTimeAsDouble < end) Step();
         }
 
         /// <summary>Runs the continuations posted to the loop's SynchronizationContext so far, without advancing time.</summary>
@@ -105,19 +91,13 @@ namespace UnityEngine
             syncContext = null;
             InstallSyncContext();
             Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.realtimeSinceStartupAsDouble = 0;
-            Time.frameCount = 0;
             Time.timeScale = 1f;
-            Time.deltaTime = Time.unscaledDeltaTime = FrameTime;
+            Time.deltaTime = FrameTime;
             InputSystem.Keyboard.current.Clear();
             InputSystem.Mouse.current.Clear();
             Application.QuitRequested = false;
             PlayerPrefs.Unload();
         }
-
-        /// <summary>Calls every static [RuntimeInitializeOnLoadMethod] method of the assembly, in Unity's load order (AfterSceneLoad last).</summary>
-        public static void RunRuntimeInitializeMethods(Assembly assembly) => RunRuntimeInitializeMethods(assembly,
-            RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen,
-            RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad);
 
         /// <summary>Calls the static [RuntimeInitializeOnLoadMethod] methods of the given load types, in the order given.</summary>
         public static void RunRuntimeInitializeMethods(Assembly assembly, params RuntimeInitializeLoadType[] loadTypes)

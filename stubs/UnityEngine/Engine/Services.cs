@@ -7,15 +7,15 @@ using System.Text.Json;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum StackTraceLogType { None, ScriptOnly, Full }
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, LinuxServer = 43 }
+    public enum LogType { Error, Warning, Log, Exception }
+    public enum StackTraceLogType { None }
+    public enum RuntimePlatform { LinuxPlayer = 13 }
     public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ShadowQuality { Disable, HardOnly, All }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum CursorLockMode { None, Locked }
+    public enum FullScreenMode { FullScreenWindow, Windowed }
+    public enum ShadowQuality { Disable, All }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, LowerRight }
+    public enum FontStyle { Normal, Italic }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
@@ -27,8 +27,6 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 #endif
 
-        public static bool developerConsoleVisible { get; set; }
-
         private static void Write(LogType type, object message, Object context)
         {
             string text = message?.ToString() ?? "Null";
@@ -39,31 +37,12 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message, null);
         public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), context);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-
-        public static void Assert(bool condition)
-        {
-            if (!condition) Write(LogType.Assert, "Assertion failed", null);
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition) Write(LogType.Assert, message, null);
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     public static class Application
@@ -74,20 +53,9 @@ namespace UnityEngine
 
         public static string version => "0.1.0";
         public static string unityVersion => "6000.0.0f1 (stand-in)";
-        public static string productName => "Hotel Together";
-        public static string companyName => "Hotel Together";
-        public static string identifier => "com.hoteltogether.game";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static bool isMobilePlatform => false;
-        public static bool isFocused { get; set; } = true;
-        public static bool isBatchMode => Environment.GetCommandLineArgs().Any(a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase));
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.GetTempPath();
 
         /// <summary>HOTEL_TOGETHER_DATA if set, else ~/.local/share/HotelTogether (created).</summary>
         public static string persistentDataPath
@@ -145,11 +113,7 @@ namespace UnityEngine
             }
         }
 
-        public static void OpenURL(string url) { }
-
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
-
-        public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.ScriptOnly;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
@@ -205,19 +169,9 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value);
 
-        public static bool HasKey(string key)
-        {
-            lock (gate) return Values.ContainsKey(key);
-        }
-
         public static void DeleteKey(string key)
         {
             lock (gate) Values.Remove(key);
-        }
-
-        public static void DeleteAll()
-        {
-            lock (gate) Values.Clear();
         }
 
         /// <summary>Writes every key to PlayerPrefs.json in Application.persistentDataPath.</summary>
@@ -251,7 +205,6 @@ namespace UnityEngine
         }
 
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
         public override string ToString() => text;
     }
 
@@ -261,8 +214,6 @@ namespace UnityEngine
 
         /// <summary>Reads Resources/&lt;path&gt;.json beside the program into a new T (TextAsset: the file's text, any extension); null if missing.</summary>
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -284,23 +235,7 @@ namespace UnityEngine
             return obj;
         }
 
-        public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-        {
-            string dir = Path.Combine(Root, path);
-            if (!Directory.Exists(dir)) return Array.Empty<Object>();
-            if (systemTypeInstance == typeof(TextAsset))
-            {
-                return Directory.GetFiles(dir).OrderBy(f => f).Select(f => (Object)new TextAsset(File.ReadAllText(f)) { name = Path.GetFileNameWithoutExtension(f) }).ToArray();
-            }
-
-            return Directory.GetFiles(dir, "*.json").OrderBy(f => f).Select(f => Read(f, systemTypeInstance)).ToArray();
-        }
-
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)Activator.CreateInstance(typeof(T), true);
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 
     public static class QualitySettings
@@ -309,7 +244,6 @@ namespace UnityEngine
         private static int level = 3;
 
         public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
 
         public static int vSyncCount { get; set; } = 1;
@@ -321,8 +255,6 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
 
         public static Resolution[] resolutions { get; } =
@@ -332,17 +264,12 @@ namespace UnityEngine
             new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
         };
 
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
-
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = width;
             Screen.height = height;
             fullScreenMode = fullscreenMode;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen) =>
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     public static class Cursor
@@ -360,9 +287,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class HideInInspector : Attribute { }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : Attribute
@@ -392,13 +316,6 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class MinAttribute : Attribute
-    {
-        public readonly float min;
-        public MinAttribute(float min) => this.min = min;
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
     public class TextAreaAttribute : Attribute
     {
         public readonly int minLines;
@@ -413,20 +330,11 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class SpaceAttribute : Attribute
-    {
-        public readonly float height;
-        public SpaceAttribute() : this(8f) { }
-        public SpaceAttribute(float height) => this.height = height;
-    }
-
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CreateAssetMenuAttribute : Attribute
     {
         public string menuName { get; set; }
         public string fileName { get; set; }
-        public int order { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
@@ -437,18 +345,7 @@ namespace UnityEngine
         public Type m_Type2;
 
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) =>
-            m_Type2 = requiredComponent3;
     }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteAlways : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public class DefaultExecutionOrder : Attribute

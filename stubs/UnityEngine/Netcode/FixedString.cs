@@ -54,16 +54,10 @@ namespace Unity.Collections
             utf8LengthInBytes = FixedStringUtf8.Write(source, bytes, UTF8MaxLengthInBytes);
         }
 
-        public int Length => utf8LengthInBytes;
-
         public override string ToString() => Encoding.UTF8.GetString(((ReadOnlySpan<byte>)bytes).Slice(0, utf8LengthInBytes));
         public bool Equals(FixedString32Bytes other) => ((ReadOnlySpan<byte>)bytes).Slice(0, utf8LengthInBytes).SequenceEqual(((ReadOnlySpan<byte>)other.bytes).Slice(0, other.utf8LengthInBytes));
         public override bool Equals(object obj) => obj is FixedString32Bytes other && Equals(other);
         public override int GetHashCode() => ToString().GetHashCode();
-
-        public static implicit operator FixedString32Bytes(string source) => new FixedString32Bytes(source);
-        public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
     }
 
     public struct FixedString64Bytes : IEquatable<FixedString64Bytes>
@@ -79,15 +73,11 @@ namespace Unity.Collections
             utf8LengthInBytes = FixedStringUtf8.Write(source, bytes, UTF8MaxLengthInBytes);
         }
 
-        public int Length => utf8LengthInBytes;
-
         public override string ToString() => Encoding.UTF8.GetString(((ReadOnlySpan<byte>)bytes).Slice(0, utf8LengthInBytes));
         public bool Equals(FixedString64Bytes other) => ((ReadOnlySpan<byte>)bytes).Slice(0, utf8LengthInBytes).SequenceEqual(((ReadOnlySpan<byte>)other.bytes).Slice(0, other.utf8LengthInBytes));
         public override bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
         public override int GetHashCode() => ToString().GetHashCode();
 
         public static implicit operator FixedString64Bytes(string source) => new FixedString64Bytes(source);
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
     }
 }

@@ -5,8 +5,8 @@ using UnityEngine;
 namespace Unity.Netcode
 {
     /// <summary>
-    /// IsServer, IsClient, IsHost, IsOwner, IsLocalPlayer, OwnerClientId and NetworkObjectId read
-    /// false or 0 until the object spawns, and again after OnNetworkDespawn has run.
+    /// IsSpawned, IsServer and IsOwner read false until the object spawns, and again after
+    /// OnNetworkDespawn has run.
     /// </summary>
     public abstract class NetworkBehaviour : MonoBehaviour
     {
@@ -32,13 +32,7 @@ namespace Unity.Netcode
         public RpcTarget RpcTarget => rpcTarget;
         public bool IsSpawned => networkActive && networkObject.IsSpawned;
         public bool IsServer => networkActive && NetworkManager.IsServer;
-        public bool IsClient => networkActive && NetworkManager.IsClient;
-        public bool IsHost => networkActive && NetworkManager.IsHost;
         public bool IsOwner => networkActive && networkObject.IsOwner;
-        public bool IsLocalPlayer => networkActive && networkObject.IsLocalPlayer;
-        public bool IsOwnedByServer => networkActive && networkObject.IsOwnedByServer;
-        public ulong OwnerClientId => networkActive ? networkObject.OwnerClientId : 0;
-        public ulong NetworkObjectId => networkActive ? networkObject.NetworkObjectId : 0;
 
         public virtual void OnNetworkSpawn()
         {
@@ -56,9 +50,6 @@ namespace Unity.Netcode
                 networkObject.DespawnInternal(false);
             }
         }
-
-        public NetworkObject GetNetworkObject(ulong networkId) =>
-            NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(networkId, out NetworkObject found) ? found : null;
 
         internal void InternalOnNetworkSpawn(NetworkObject owner)
         {

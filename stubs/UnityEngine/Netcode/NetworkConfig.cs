@@ -28,8 +28,6 @@ namespace Unity.Netcode
     {
         private readonly List<NetworkPrefab> prefabs = new List<NetworkPrefab>();
 
-        public IReadOnlyList<NetworkPrefab> Prefabs => prefabs;
-
         public bool Add(NetworkPrefab networkPrefab)
         {
             prefabs.Add(networkPrefab);
@@ -39,7 +37,6 @@ namespace Unity.Netcode
 
     public class NetworkClient
     {
-        public ulong ClientId;
         public NetworkObject PlayerObject;
     }
 
@@ -47,18 +44,9 @@ namespace Unity.Netcode
     {
         public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
 
-        private readonly NetworkManager networkManager;
         private ulong nextNetworkObjectId = 1;
 
-        internal NetworkSpawnManager(NetworkManager networkManager)
-        {
-            this.networkManager = networkManager;
-        }
-
         internal ulong NextNetworkObjectId() => nextNetworkObjectId++;
-
-        public NetworkObject GetPlayerNetworkObject(ulong clientId) =>
-            networkManager.ConnectedClients.TryGetValue(clientId, out NetworkClient client) ? client.PlayerObject : null;
     }
 
     public struct NetworkTime
@@ -71,6 +59,5 @@ namespace Unity.Netcode
 
         public uint TickRate { get; }
         public double Time { get; }
-        public float TimeAsFloat => (float)Time;
     }
 }

@@ -54,7 +54,6 @@ namespace Unity.Netcode
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public uint? PlayerPrefabHash;
             public Vector3? Position;
             public Quaternion? Rotation;
             public bool Pending;
@@ -62,22 +61,17 @@ namespace Unity.Netcode
         }
 
         public bool IsServer => isServer;
-        public bool IsClient => isClient;
         public bool IsHost => isServer && isClient;
         public bool IsListening => isServer || isClient;
         public bool IsConnectedClient => isConnectedClient;
-        public bool ShutdownInProgress => shutdownInProgress;
         public ulong LocalClientId => localClientId;
         public string DisconnectReason { get; private set; } = string.Empty;
-        public NetworkSpawnManager SpawnManager => spawnManager ??= new NetworkSpawnManager(this);
+        public NetworkSpawnManager SpawnManager => spawnManager ??= new NetworkSpawnManager();
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => connectedClients;
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedClientsIds;
-        public IReadOnlyList<NetworkClient> ConnectedClientsList => new List<NetworkClient>(connectedClients.Values);
-        public NetworkClient LocalClient => connectedClients.TryGetValue(localClientId, out NetworkClient client) ? client : null;
 
         /// <summary>Seconds of Time.timeAsDouble since this manager started; the client's own clock on another process.</summary>
         public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, IsListening ? Time.timeAsDouble - startTime : 0);
-        public NetworkTime LocalTime => ServerTime;
 
         private void OnEnable()
         {
@@ -236,7 +230,7 @@ namespace Unity.Netcode
 
         private void AddClient(ulong clientId, ConnectionApprovalResponse response)
         {
-            connectedClients[clientId] = new NetworkClient { ClientId = clientId };
+            connectedClients[clientId] = new NetworkClient();
             connectedClientsIds.Add(clientId);
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
             {
@@ -305,7 +299,7 @@ namespace Unity.Netcode
 
             localClientId = clientId;
             isConnectedClient = true;
-            connectedClients[clientId] = new NetworkClient { ClientId = clientId };
+            connectedClients[clientId] = new NetworkClient();
             connectedClientsIds.Add(clientId);
             OnClientConnectedCallback?.Invoke(clientId);
         }
@@ -315,26 +309,6 @@ namespace Unity.Netcode
             DisconnectReason = reason ?? string.Empty;
             OnClientDisconnectCallback?.Invoke(localClientId);
             Shutdown();
-        }
-
-        /// <summary>
-        /// Server only. The host's own client cannot be disconnected; use Shutdown for that.
-        /// </summary>
-        public void DisconnectClient(ulong clientId, string reason = null)
-        {
-            if (clientId == ServerClientId)
-            {
-                Debug.LogWarning("[Netcode] Disconnecting the local server-host client is not allowed. Use NetworkManager.Shutdown instead.");
-                return;
-            }
-
-            if (remoteLinks.Remove(clientId, out TcpLink link))
-            {
-                link.Send(false, clientId, string.IsNullOrEmpty(reason) ? "Disconnected by server" : reason);
-                link.Close();
-            }
-
-            RemoveClient(clientId);
         }
 
         /// <summary>

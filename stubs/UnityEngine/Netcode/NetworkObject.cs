@@ -16,19 +16,12 @@ namespace Unity.Netcode
 
         public NetworkManager NetworkManager => networkManager != null ? networkManager : NetworkManager.Singleton;
         public bool IsSpawned => isSpawned;
-        public bool IsPlayerObject => isPlayerObject;
         public bool? IsSceneObject { get; internal set; }
         public ulong OwnerClientId => ownerClientId;
         public ulong NetworkObjectId => networkObjectId;
         public bool IsOwner => NetworkManager != null && ownerClientId == NetworkManager.LocalClientId;
-        public bool IsOwnedByServer => ownerClientId == NetworkManager.ServerClientId;
-        public bool IsLocalPlayer => isPlayerObject && IsOwner;
 
         public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager, NetworkManager.ServerClientId, false, false);
-
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(NetworkManager, clientId, false, false);
-
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(NetworkManager, clientId, true, false);
 
         /// <summary>
         /// Registers the object, then calls OnNetworkSpawn on its behaviours in component order. An
@@ -104,13 +97,6 @@ namespace Unity.Netcode
             }
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            ownerClientId = newOwnerClientId;
-        }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
-
         /// <summary>Destroying a spawned object despawns it.</summary>
         private void OnDestroy()
         {
@@ -140,13 +126,6 @@ namespace Unity.Netcode
             networkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() : null)
-        {
-        }
-
-        public ulong NetworkObjectId => networkObjectId;
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             networkManager = networkManager != null ? networkManager : NetworkManager.Singleton;
@@ -159,8 +138,5 @@ namespace Unity.Netcode
         public override int GetHashCode() => networkObjectId.GetHashCode();
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
-        public static implicit operator NetworkObject(NetworkObjectReference reference) => reference.TryGet(out NetworkObject networkObject) ? networkObject : null;
-        public static implicit operator GameObject(NetworkObjectReference reference) => reference.TryGet(out NetworkObject networkObject) ? networkObject.gameObject : null;
     }
 }

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace Unity.Netcode
 {
-    public enum NetworkVariableReadPermission { Everyone, Owner }
+    public enum NetworkVariableReadPermission { Everyone }
 
-    public enum NetworkVariableWritePermission { Server, Owner }
+    public enum NetworkVariableWritePermission { Server }
 
     public abstract class NetworkVariableBase
     {
@@ -59,7 +59,7 @@ namespace Unity.Netcode
 
     public struct NetworkListEvent<T>
     {
-        public enum EventType : byte { Add, Insert, Remove, RemoveAt, Value, Clear, Full }
+        public enum EventType : byte { Add, RemoveAt, Value }
 
         public EventType Type;
         public T Value;
@@ -108,41 +108,12 @@ namespace Unity.Netcode
             Raise(NetworkListEvent<T>.EventType.Add, item, list.Count - 1);
         }
 
-        public void Insert(int index, T item)
-        {
-            list.Insert(index, item);
-            Raise(NetworkListEvent<T>.EventType.Insert, item, index);
-        }
-
-        public bool Remove(T item)
-        {
-            int index = list.IndexOf(item);
-            if (index < 0)
-            {
-                return false;
-            }
-
-            list.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.Remove, item, index);
-            return true;
-        }
-
         public void RemoveAt(int index)
         {
             T item = list[index];
             list.RemoveAt(index);
             Raise(NetworkListEvent<T>.EventType.RemoveAt, item, index);
         }
-
-        public void Clear()
-        {
-            list.Clear();
-            Raise(NetworkListEvent<T>.EventType.Clear, default, 0);
-        }
-
-        public bool Contains(T item) => list.Contains(item);
-        public int IndexOf(T item) => list.IndexOf(item);
-        public IEnumerator<T> GetEnumerator() => list.GetEnumerator();
 
         private void Raise(NetworkListEvent<T>.EventType type, T item, int index, T previous = default)
         {

@@ -3,11 +3,11 @@ using System;
 
 namespace Unity.Netcode
 {
-    public enum SendTo { Owner, NotOwner, Server, NotServer, Me, NotMe, Everyone, ClientsAndHost, SpecifiedInParams }
+    public enum SendTo { Server, ClientsAndHost, SpecifiedInParams }
 
-    public enum RpcInvokePermission { Everyone, Owner, Server }
+    public enum RpcInvokePermission { Everyone, Owner }
 
-    public enum RpcTargetUse { Temp, Persistent }
+    public enum RpcTargetUse { Temp }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
@@ -19,7 +19,6 @@ namespace Unity.Netcode
 
         public SendTo Target { get; }
         public RpcInvokePermission InvokePermission { get; set; }
-        public bool RequireOwnership { get; set; }
     }
 
     public abstract class BaseRpcTarget
@@ -41,15 +40,6 @@ namespace Unity.Netcode
 
     public class RpcTarget
     {
-        public BaseRpcTarget Everyone { get; } = new RpcTargetValue(SendTo.Everyone);
-        public BaseRpcTarget Owner { get; } = new RpcTargetValue(SendTo.Owner);
-        public BaseRpcTarget NotOwner { get; } = new RpcTargetValue(SendTo.NotOwner);
-        public BaseRpcTarget Server { get; } = new RpcTargetValue(SendTo.Server);
-        public BaseRpcTarget NotServer { get; } = new RpcTargetValue(SendTo.NotServer);
-        public BaseRpcTarget ClientsAndHost { get; } = new RpcTargetValue(SendTo.ClientsAndHost);
-        public BaseRpcTarget Me { get; } = new RpcTargetValue(SendTo.Me);
-        public BaseRpcTarget NotMe { get; } = new RpcTargetValue(SendTo.NotMe);
-
         public BaseRpcTarget Single(ulong clientId, RpcTargetUse use) => new RpcTargetValue(SendTo.SpecifiedInParams, clientId);
     }
 

@@ -1,0 +1,364 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using HotelTogether.Backend;
+using HotelTogether.Core;
+using HotelTogether.Networking;
+using HotelTogether.Server;
+using Xunit;
+using static HotelTogether.Tests.OnlineTests;
+
+namespace HotelTogether.Tests
+{
+    /// <summary>The dedicated server's jobs, run as its own process, and the rules it admits players and answers probes by.</summary>
+    public class ServerTests
+    {
+        [Fact]
+        public void StartsHeadlessWithItsConfigurationAndStopsOnInvalidSettings()
+        {
+            int port = Process.FreePort();
+            using (var server = Process.Server($"-port {port} -health-port 0 -token-signing-key {SigningKey} -max-players 3 -region test-region"))
+            {
+                if (!Started(server)) return;
+                Assert.Contains($"event=config msg=\"port={port} management=127.0.0.1:0 backend=none region=test-region maxPlayers=3", server.Output);
+                Assert.Contains($"event=network msg=\"game server listening on port {port}\"", server.Output);
+                Assert.Contains("Registering -> Ready (unmanaged)", server.Output);
+            }
+
+            using var invalid = Process.Server($"-port {port} -max-players 0 -token-signing-key {SigningKey}");
+            Assert.Contains("level=error", Line(invalid, "event=shutdown msg=\"-max-players 0 is below 1\""));
+            Line(invalid, "exiting (ConfigurationInvalid)");
+            WaitForExit(invalid);
+            Assert.DoesNotContain("game server listening", invalid.Output);
+        }
+
+        [Fact]
+        public void AnswersHealthAndMetricsFromTheLiveServer()
+        {
+            int health = Process.FreePort();
+            using var server = Process.Server($"-port {Process.FreePort()} -health-port {health} -token-signing-key {SigningKey} -max-players 2 -region r1");
+            if (!Started(server)) return;
+            using var http = new HttpClient();
+            string url = "http://127.0.0.1:" + health;
+
+            HttpResponseMessage live = http.GetAsync(url + "/health/live").Result;
+            Assert.Equal(200, (int)live.StatusCode);
+            Assert.Equal("{\"status\":\"alive\",\"state\":\"Ready\"}", live.Content.ReadAsStringAsync().Result);
+            Assert.Equal("{\"status\":\"ready\",\"state\":\"Ready\",\"players\":0,\"maxPlayers\":2}", http.GetStringAsync(url + "/health/ready").Result);
+            string metrics = http.GetStringAsync(url + "/metrics").Result;
+            Assert.Contains($"hotel_server_players_max{{server=\"{ServerId(server)}\",session=\"-\",region=\"r1\"", metrics);
+            Assert.Contains($"hotel_server_state{{server=\"{ServerId(server)}\",state=\"Ready\"}} 1", metrics);
+        }
+
+        [Fact]
+        public void ReportsItsLifeToTheBackend()
+        {
+            using var backend = Process.Backend(out int port);
+            var player = new BackendClient(Url(port));
+            player.SetPlayerToken(Call(() => player.PostAsync<AuthResponse>("/auth/register",
+                new RegisterRequest { username = "erin", email = "erin@example.com", password = "erin-password", protocolVersion = 1 })).Value.accessToken);
+            string session = Call(() => player.PostAsync<SessionResponse>("/sessions", new CreateSessionRequest { maxPlayers = 4, protocolVersion = 1 })).Value.sessionId;
+
+            string[] settings = { "-backend-url", Url(port), "-server-auth-token", ServerKey, "-token-signing-key", SigningKey, "-session-id", session };
+            var gateway = new ServerBackendGateway(ServerConfig.Load(settings), new ServerMetrics());
+            Call(() => gateway.SubmitResultAsync(new SessionResultRequest { sessionId = session, resultId = "r1", shiftNumber = 3, money = 1234, reputation = 4.5f, upgradeMask = 5 }));
+            Assert.Equal(0, gateway.PendingResultCount);
+
+            using var server = Process.Server($"-port {Process.FreePort()} -health-port 0 {string.Join(' ', settings)}");
+            if (!Started(server, "-> Running")) return;
+            Assert.Contains("event=progression msg=\"shift=3 money=1234 reputation=4.5 upgrades=5\"", server.Output);
+            Assert.Contains($"session {session} running on {ServerId(server)}", Line(backend, "POST /v1/game-servers/session-started 200"));
+            Line(backend, "POST /v1/game-servers/heartbeat 200");
+
+            Assert.Equal(0, kill(int.Parse(ServerId(server).Substring(ServerId(server).LastIndexOf('-') + 1)), 15));
+            Line(server, "Draining -> EndingSession");
+            WaitForExit(server);
+            Assert.Contains($"session {session} ended (OperatorSignal)", Line(backend, "POST /v1/game-servers/session-ended 200"));
+            Assert.Contains($"server {ServerId(server)} gone (OperatorSignal)", Line(backend, "POST /v1/game-servers/shutdown 200"));
+        }
+
+        [Fact]
+        public void AdmitsPlayersByJoinTokenAndSeatRules()
+        {
+            int port = Process.FreePort(), health = Process.FreePort();
+            using var server = Process.Server($"-port {port} -health-port {health} -token-signing-key {SigningKey} -max-players 1");
+            if (!Started(server)) return;
+            string first = Game.NewDataDir();
+
+            Assert.Contains("The server did not accept your invitation. (token rejected)", Refused(first, port, "another-signing-key"));
+            using (var game = new Game(first))
+            using (new Settings("", port))
+            {
+                Assert.True(SessionManager.Instance.StartClient(new ConnectionInfo { Host = "127.0.0.1", Port = port }, "HT-LOCAL", "nobody", out _));
+                Until(game, () => SessionManager.Instance.State == SessionState.Offline, "the refusal");
+                Assert.Contains("The server did not accept your invitation.", SessionManager.Instance.LastMessage);
+
+                game.Do("click Back to menu", "click CREATE HOTEL");
+                Admitted(game);
+                server.WaitFor("joined players=1 owner=True");
+            }
+
+            Assert.Contains("That hotel is full. (no seat available)", Refused(Game.NewDataDir(), port, SigningKey));
+            using (var game = new Game(first))
+            using (new Settings("", port))
+            {
+                game.Do("click CREATE HOTEL");
+                Admitted(game);
+                server.WaitFor("reconnect=True");
+            }
+            string metrics = new HttpClient().GetStringAsync($"http://127.0.0.1:{health}/metrics").Result;
+            Assert.Equal(("3", "2", "1"), (Metric(metrics, "players_rejected_total"), Metric(metrics, "players_admitted_total"), Metric(metrics, "reconnects_total")));
+        }
+
+        [Fact]
+        public void JoinTokensAreSignedForOneSessionUntilTheyExpire()
+        {
+            var claims = new ConnectionTokenClaims { SessionId = "s1", PlayerId = "p1", ExpiresAtUnix = Now(60), Nonce = "n", IsSessionOwner = true };
+            string token = ConnectionToken.Issue("key", claims);
+
+            Assert.True(ConnectionToken.TryValidate("key", token, "s1", out var read, out var error));
+            Assert.Equal(("s1", "p1", true, NetworkErrorCode.None), (read.SessionId, read.PlayerId, read.IsSessionOwner, error));
+            Assert.True(ConnectionToken.TryValidate("key", token, "", out _, out _));
+            Assert.Equal(NetworkErrorCode.InvalidToken, Validate("key", token, "s2"));
+            Assert.Equal(NetworkErrorCode.InvalidToken, Validate("other-key", token, "s1"));
+            string forged = ConnectionToken.Issue("key", new ConnectionTokenClaims { SessionId = "s1", PlayerId = "p2", ExpiresAtUnix = Now(60) });
+            Assert.Equal(NetworkErrorCode.InvalidToken, Validate("key", forged.Split('.')[0] + "." + token.Split('.')[1], "s1"));
+            Assert.Equal(NetworkErrorCode.InvalidToken, Validate("key", "not-a-token", "s1"));
+            Assert.Equal(NetworkErrorCode.InvalidToken, Validate("key", null, "s1"));
+            claims.ExpiresAtUnix = Now(0);
+            Assert.Equal(NetworkErrorCode.TokenExpired, Validate("key", ConnectionToken.Issue("key", claims), "s1"));
+        }
+
+        [Fact]
+        public void AdmissionRefusesWithTheReason()
+        {
+            var lifecycle = new ServerLifecycle();
+            var handler = Handler(lifecycle, new PlayerSlots(4, 60f), () => false, () => 0, "-session-id", "s1");
+            Assert.Equal(NetworkErrorCode.ServerNotReady, handler.Evaluate(Payload("p1"), 1).Error);
+            lifecycle.Set(ServerState.Ready);
+
+            Assert.Equal((NetworkErrorCode.InvalidToken, "no payload"), Denial(handler.Evaluate(null, 1)));
+            Assert.Equal((NetworkErrorCode.InvalidToken, "token rejected"), Denial(handler.Evaluate(new ConnectionPayload { playerId = "p1" }, 1)));
+            Assert.Equal((NetworkErrorCode.InvalidToken, "token rejected"), Denial(handler.Evaluate(Payload("p1", key: "wrong"), 1)));
+            Assert.Equal((NetworkErrorCode.InvalidToken, "token rejected"), Denial(handler.Evaluate(Payload("p1", session: "s2"), 1)));
+            Assert.Equal((NetworkErrorCode.TokenExpired, "token rejected"), Denial(handler.Evaluate(Payload("p1", expires: Now(-1)), 1)));
+            Assert.Equal((NetworkErrorCode.InvalidToken, "token has no player id"), Denial(handler.Evaluate(Payload(""), 1)));
+            var stolen = Payload("p1");
+            stolen.playerId = "p2";
+            Assert.Equal((NetworkErrorCode.InvalidToken, "player id does not match the token"), Denial(handler.Evaluate(stolen, 1)));
+            Assert.True(handler.Evaluate(Payload("p1"), 1).Approved);
+
+            lifecycle.BeginShutdown(ShutdownReason.OperatorSignal);
+            Assert.Equal(NetworkErrorCode.ServerNotReady, handler.Evaluate(Payload("p2"), 2).Error);
+
+            var insecure = Handler(null, new PlayerSlots(4, 60f), null, () => 0, "-allow-insecure-tokens", "-session-id", "s1");
+            Assert.True(insecure.Evaluate(Payload("p1", key: "wrong"), 1).Approved);
+            Assert.True(insecure.Evaluate(new ConnectionPayload { sessionId = "s1", playerId = "p2" }, 2).Approved);
+            Assert.Equal(NetworkErrorCode.InvalidToken, insecure.Evaluate(new ConnectionPayload { sessionId = "s1" }, 3).Error);
+        }
+
+        [Fact]
+        public void SeatRulesHoldFullReconnectJoinInProgressAndOwner()
+        {
+            double now = 100;
+            bool running = false;
+            var slots = new PlayerSlots(2, 60f);
+            var lifecycle = new ServerLifecycle();
+            lifecycle.Set(ServerState.Running);
+            var handler = Handler(lifecycle, slots, () => running, () => now, "-allow-join-in-progress", "false");
+
+            Admit(handler, "p1", 1, owner: false);
+            Admit(handler, "p2", 2, owner: true);
+            Assert.Equal("p1", slots.OwnerPlayerId);
+            Assert.Equal((NetworkErrorCode.SessionFull, "no seat available"), Denial(handler.Evaluate(Payload("p3"), 3)));
+            Assert.Equal(NetworkErrorCode.ConnectionRefused, handler.Evaluate(Payload("p2"), 4).Error);
+
+            handler.OnClientDisconnected(1);
+            Assert.Equal((1, 1), (slots.ConnectedCount, slots.ReservedCount));
+            Assert.Equal(NetworkErrorCode.SessionFull, handler.Evaluate(Payload("p3"), 5).Error);
+            running = true;
+            Assert.Equal((NetworkErrorCode.SessionInProgress, "join in progress disabled"), Denial(handler.Evaluate(Payload("p3"), 5)));
+            now += 59;
+            Assert.Equal(0, slots.ExpireReservations(now));
+            AdmissionResult back = handler.Evaluate(Payload("p1"), 6);
+            Assert.True(back.Approved && back.IsReconnect);
+            handler.OnClientConnected(6, "p1");
+
+            handler.OnClientDisconnected(6);
+            now += 60;
+            Assert.Equal(1, slots.ExpireReservations(now));
+            Assert.Equal("p2", slots.OwnerPlayerId);
+            running = false;
+            Admit(handler, "p3", 7, owner: false);
+            Assert.Equal("p2", slots.OwnerPlayerId);
+        }
+
+        [Fact]
+        public void HealthEndpointAnswersFromTheLifecycle()
+        {
+            var lifecycle = new ServerLifecycle();
+            int port = Process.FreePort();
+            using var endpoint = new ServerHealthEndpoint(lifecycle, new ServerMetrics { MaxPlayers = 4, PlayersConnected = 1 }, port, "127.0.0.1");
+            Assert.True(endpoint.Start());
+            Assert.False(endpoint.Start());
+
+            Assert.StartsWith("HTTP/1.1 200 OK", Request(port, "GET /health/live"));
+            Assert.StartsWith("HTTP/1.1 503 Service Unavailable", Request(port, "GET /health/ready"));
+            lifecycle.Set(ServerState.Running);
+            Assert.EndsWith("{\"status\":\"ready\",\"state\":\"Running\",\"players\":1,\"maxPlayers\":4}", Request(port, "GET /health/ready"));
+            Assert.Contains("hotel_server_players_connected{", Request(port, "GET /metrics"));
+            lifecycle.Fail("broken");
+            Assert.StartsWith("HTTP/1.1 503", Request(port, "GET /health/live"));
+            Assert.StartsWith("HTTP/1.1 404 Not Found", Request(port, "GET /health/live/"));
+            Assert.StartsWith("HTTP/1.1 404", Request(port, "GET /metrics?x=1"));
+            Assert.StartsWith("HTTP/1.1 405 Method Not Allowed", Request(port, "POST /health/live"));
+            Assert.False(new ServerHealthEndpoint(lifecycle, null, 0).Start());
+        }
+
+        [Fact]
+        public void LifecycleGatesFollowTheState()
+        {
+            var lifecycle = new ServerLifecycle();
+            var moves = new List<string>();
+            lifecycle.StateChanged += (from, to) => moves.Add(from + ">" + to);
+            var accepts = new List<ServerState>();
+            var ready = new List<ServerState>();
+            foreach (ServerState state in Enum.GetValues(typeof(ServerState)))
+            {
+                lifecycle.Set(state);
+                if (lifecycle.AcceptsPlayers) accepts.Add(state);
+                if (lifecycle.IsReady) ready.Add(state);
+                Assert.Equal(state != ServerState.Failed, lifecycle.IsLive);
+                Assert.Equal(state == ServerState.ShuttingDown || state == ServerState.Failed, lifecycle.IsTerminal);
+            }
+            Assert.Equal(new[] { ServerState.Ready, ServerState.Allocated, ServerState.LoadingSession, ServerState.Running }, accepts);
+            Assert.Equal(new[] { ServerState.Ready, ServerState.Allocated, ServerState.Running }, ready);
+            Assert.Equal(10, moves.Count);
+
+            lifecycle.Set(ServerState.Failed);
+            Assert.Equal(10, moves.Count);
+            lifecycle.BeginShutdown(ShutdownReason.EmptyTimeout);
+            Assert.Equal((ServerState.ShuttingDown, ShutdownReason.EmptyTimeout), (lifecycle.State, lifecycle.Reason));
+            lifecycle.BeginShutdown(ShutdownReason.OperatorSignal);
+            Assert.Equal((11, ShutdownReason.OperatorSignal), (moves.Count, lifecycle.Reason));
+            lifecycle.Fail("broken");
+            Assert.Equal((ServerState.Failed, ShutdownReason.FatalError), (lifecycle.State, lifecycle.Reason));
+        }
+
+        [Theory]
+        [InlineData("-port 0", "-port 0 is outside 1-65535")]
+        [InlineData("-port x", "-port 'x' is not a whole number")]
+        [InlineData("-port 9000 -health-port 9000", "-health-port and -port are both 9000")]
+        [InlineData("-health-port 70000", "-health-port 70000 is outside 0-65535")]
+        [InlineData("-bind-address localhost", "-bind-address 'localhost' is not an IP address")]
+        [InlineData("-max-players 0", "-max-players 0 is below 1")]
+        [InlineData("-allow-join-in-progress maybe", "-allow-join-in-progress 'maybe' is not true or false")]
+        [InlineData("-token-signing-key", "no -token-signing-key")]
+        [InlineData("-backend-url 127.0.0.1:5080", "-backend-url '127.0.0.1:5080' is not an absolute URL")]
+        [InlineData("-backend-url http://127.0.0.1:1", "a backend is set but no -server-auth-token")]
+        [InlineData("-allow-insecure-tokens -token-signing-key", null)]
+        [InlineData("-allow-join-in-progress -max-players 1", null)]
+        public void InvalidSettingsAreNamed(string arguments, string problem)
+        {
+            var args = new List<string>(arguments.Split(' '));
+            if (!arguments.Contains("-token-signing-key")) args.AddRange(new[] { "-token-signing-key", "key" });
+            string found = ServerConfig.Load(args.ToArray()).Validate();
+            if (problem == null) Assert.Null(found);
+            else Assert.StartsWith(problem, found);
+        }
+
+        private static long Now(int seconds) => DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds;
+
+        private static NetworkErrorCode Validate(string key, string token, string session)
+        {
+            Assert.False(ConnectionToken.TryValidate(key, token, session, out var claims, out var error));
+            Assert.Null(claims);
+            return error;
+        }
+
+        private static ConnectionPayload Payload(string player, string key = "key", string session = "s1", long expires = 0, bool owner = false) => new ConnectionPayload
+        {
+            token = ConnectionToken.Issue(key, new ConnectionTokenClaims { SessionId = session, PlayerId = player, ExpiresAtUnix = expires != 0 ? expires : Now(60), IsSessionOwner = owner }),
+            sessionId = session,
+            playerId = player,
+            displayName = player,
+        };
+
+        private static DedicatedServerApprovalHandler Handler(ServerLifecycle lifecycle, PlayerSlots slots, Func<bool> running, Func<double> now, params string[] settings)
+        {
+            var args = new List<string>(settings) { "-token-signing-key", "key" };
+            return new DedicatedServerApprovalHandler(ServerConfig.Load(args.ToArray()), lifecycle, slots, running, now);
+        }
+
+        private static (NetworkErrorCode, string) Denial(AdmissionResult result)
+        {
+            Assert.False(result.Approved);
+            return (result.Error, result.Detail);
+        }
+
+        private static void Admit(DedicatedServerApprovalHandler handler, string player, ulong client, bool owner)
+        {
+            AdmissionResult result = handler.Evaluate(Payload(player, owner: owner), client);
+            Assert.True(result.Approved && !result.IsReconnect, result.Error + " " + result.Detail);
+            handler.OnClientConnected(client, player);
+        }
+
+        /// <summary>The screen after CREATE HOTEL (development sessions) was refused by the local server, the token signed with the given key.</summary>
+        private static string Refused(string dataDir, int port, string key)
+        {
+            using var game = new Game(dataDir);
+            using var settings = new Settings("", port, key);
+            game.Do("click CREATE HOTEL");
+            Until(game, () => GameSessionFlow.Instance.State == ClientFlowState.Failed, "the refusal");
+            game.Do("wait 0.1");
+            return game.Screen();
+        }
+
+        /// <summary>True once the server is Ready (or the given state); false, with the refusal logged, once the beta has ended.</summary>
+        private static bool Started(Process server, string state = "Registering -> Ready")
+        {
+            if (BetaAccess.IsExpired)
+            {
+                Line(server, BetaAccess.ExpiredPlayerMessage);
+                Line(server, "exiting (MaxDurationReached)");
+                return false;
+            }
+            server.WaitFor(state);
+            return true;
+        }
+
+        private static string Metric(string metrics, string name)
+        {
+            foreach (string line in metrics.Split('\n'))
+            {
+                if (line.StartsWith("hotel_server_" + name + "{")) return line.Substring(line.LastIndexOf(' ') + 1);
+            }
+            return null;
+        }
+
+        private static void WaitForExit(Process process)
+        {
+            for (int i = 0; i < 200 && !process.HasExited; i++) System.Threading.Thread.Sleep(50);
+            Assert.True(process.HasExited, process.Output);
+        }
+
+        private static string Request(int port, string requestLine)
+        {
+            using var client = new TcpClient("127.0.0.1", port);
+            using NetworkStream stream = client.GetStream();
+            byte[] bytes = Encoding.ASCII.GetBytes(requestLine + " HTTP/1.1\r\nHost: x\r\n\r\n");
+            stream.Write(bytes);
+            var answer = new StringBuilder();
+            var buffer = new byte[4096];
+            int read;
+            while ((read = stream.Read(buffer)) > 0) answer.Append(Encoding.UTF8.GetString(buffer, 0, read));
+            return answer.ToString();
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int kill(int pid, int signal);
+    }
+}
