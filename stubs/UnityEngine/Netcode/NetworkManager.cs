@@ -34,7 +34,8 @@ namespace Unity.Netcode
         private readonly Dictionary<ulong, NetworkClient> connectedClients = new Dictionary<ulong, NetworkClient>();
         private readonly List<ulong> connectedClientsIds = new List<ulong>();
         private readonly Dictionary<ulong, TcpLink> remoteLinks = new Dictionary<ulong, TcpLink>();
-        private readonly ConcurrentQueue<Action> mainThreadQueue = new ConcurrentQueue<Action>();
+        /// <summary>Socket events with the game time they arrived at.</summary>
+        private readonly ConcurrentQueue<(double arrived, Action action)> mainThreadQueue = new ConcurrentQueue<(double, Action)>();
         private bool isServer;
         private bool isClient;
         private bool isConnectedClient;
@@ -83,9 +84,12 @@ namespace Unity.Netcode
 
         private void Update()
         {
-            while (mainThreadQueue.TryDequeue(out Action action))
+            // An event is handled no sooner than the second frame after it arrived, as over a real network,
+            // so every peer sees a session Connecting for at least one frame.
+            while (mainThreadQueue.TryPeek(out var next) && next.arrived < Time.timeAsDouble - Time.deltaTime * 1.5)
             {
-                action();
+                mainThreadQueue.TryDequeue(out _);
+                next.action();
             }
         }
 
@@ -199,13 +203,13 @@ namespace Unity.Netcode
         private Action<Action> Poster()
         {
             int current = ++session;
-            return action => mainThreadQueue.Enqueue(() =>
+            return action => mainThreadQueue.Enqueue((Time.timeAsDouble, () =>
             {
                 if (current == session)
                 {
                     action();
                 }
-            });
+            }));
         }
 
         /// <summary>
