@@ -137,7 +137,7 @@ namespace HotelTogether.Rooms
             {
                 RoomState old = State.Value;
                 State.Value = next;
-                // Only a Dirty to Empty transition counts as a cleaned room and hands out laundry.
+                // Only a Dirty to Available transition counts as a cleaned room and hands out laundry.
                 // This hands-out happens before the set is pruned again, so only players who were
                 // cleaning on this tick receive a towel.
                 if (old == RoomState.Dirty && next == RoomState.Available)
