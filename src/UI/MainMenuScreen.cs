@@ -33,6 +33,7 @@ namespace HotelTogether.UI
 
         private bool _registerMode;
         private bool _authBusy;
+        private string _shownStatus;
 
         protected override void OnBuild()
         {
@@ -233,7 +234,9 @@ namespace HotelTogether.UI
             string status = flow != null && !string.IsNullOrEmpty(flow.StatusText)
                 ? flow.StatusText
                 : (session != null ? session.LastMessage : string.Empty);
-            if (!string.IsNullOrEmpty(status)) _statusText.text = status;
+            // Once the flow or session has nothing more to show, its last text is cleared once.
+            if (!string.IsNullOrEmpty(status) || _shownStatus != null) _statusText.text = status;
+            _shownStatus = string.IsNullOrEmpty(status) ? null : status;
 
             if (_environmentText != null)
             {
