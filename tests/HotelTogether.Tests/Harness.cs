@@ -145,7 +145,8 @@ namespace HotelTogether.Tests
             return client.Output;
         }
 
-        public void WaitFor(string text, float seconds = 20f)
+        /// <summary>Waits for the text in the output (also after the process ended) and returns its line.</summary>
+        public string WaitFor(string text, float seconds = 20f)
         {
             var clock = Stopwatch.StartNew();
             while (!Output.Contains(text))
@@ -154,11 +155,15 @@ namespace HotelTogether.Tests
                 {
                     process.WaitForExit();
                     Assert.True(Output.Contains(text), "no '" + text + "' in:\n" + Output);
-                    return;
+                    break;
                 }
                 Assert.False(clock.Elapsed.TotalSeconds > seconds, "no '" + text + "' in:\n" + Output);
                 System.Threading.Thread.Sleep(50);
             }
+            string all = Output;
+            int at = all.LastIndexOf('\n', all.IndexOf(text, StringComparison.Ordinal)) + 1;
+            int end = all.IndexOf('\n', at);
+            return end < 0 ? all.Substring(at) : all.Substring(at, end - at);
         }
 
         public static int FreePort()

@@ -106,25 +106,18 @@ namespace HotelTogether.Tests
         {
             using var game = new Game();
             if (!game.HostDevelopmentGame()) return;
-            try
-            {
-                game.Do("click START SHIFT", "wait 1");
-                Assert.Contains(CheckInHint, game.Screen());
+            game.Do("click START SHIFT", "wait 1");
+            Assert.Contains(CheckInHint, game.Screen());
 
-                game.WaitUntil(() => game.Screen().Contains("[E]  Check in"), 90f, "a guest at the desk");
-                game.Do("key e", "wait 0.5");
-                Assert.Contains("Grab a cleaning spray and the repair tool", game.Screen());
+            game.WaitUntil(() => game.Screen().Contains("[E]  Check in"), 90f, "a guest at the desk");
+            game.Do("key e", "wait 0.5");
+            Assert.Contains("Grab a cleaning spray and the repair tool", game.Screen());
 
-                game.Do("look 2250 0", "hold a 0.44", "key e", "wait 0.5");
-                Assert.Contains("Dirty rooms cannot take guests", game.Screen());
+            game.Do("look 2250 0", "hold a 0.44", "key e", "wait 0.5");
+            Assert.Contains("Dirty rooms cannot take guests", game.Screen());
 
-                game.Do("key esc", "click Panel/Settings", "click Tutorial hintsToggle", "key esc", "key esc", "wait 0.5");
-                Assert.DoesNotContain("Dirty rooms cannot take guests", game.Screen());
-            }
-            finally
-            {
-                GameSettings.SetTutorialEnabled(true);
-            }
+            game.Do("key esc", "click Panel/Settings", "click Tutorial hintsToggle", "key esc", "key esc", "wait 0.5");
+            Assert.DoesNotContain("Dirty rooms cannot take guests", game.Screen());
         }
 
         [Fact]

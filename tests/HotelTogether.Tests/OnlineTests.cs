@@ -98,7 +98,7 @@ namespace HotelTogether.Tests
 
             game.Do($"type JoinCodeField {hotel.JoinCode}", "click JOIN HOTEL");
             if (!Admitted(game)) return;
-            Assert.Contains($"session={hotel.SessionId} player=", Line(server, "event=player-connected"));
+            Assert.Contains($"session={hotel.SessionId} player=", server.WaitFor("event=player-connected"));
         }
 
         [Theory]
@@ -189,23 +189,9 @@ namespace HotelTogether.Tests
         {
             gamePort = Process.FreePort();
             var server = Process.Server($"-port {gamePort} -health-port 0 -backend-url {Url(backendPort)} -server-auth-token {ServerKey} -token-signing-key {SigningKey}");
-            if (BetaAccess.IsExpired) Line(server, "exiting (MaxDurationReached)");
+            if (BetaAccess.IsExpired) server.WaitFor("exiting (MaxDurationReached)");
             else server.WaitFor("Registering -> Ready (registered)");
             return server;
-        }
-
-        /// <summary>The first line of a process's output holding the text, waited for even after the process ended (its last lines may be on their way).</summary>
-        internal static string Line(Process process, string text)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!process.Output.Contains(text))
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 20, $"no '{text}' in:\n{process.Output}");
-                Thread.Sleep(50);
-            }
-            string output = process.Output;
-            int at = output.LastIndexOf('\n', output.IndexOf(text, StringComparison.Ordinal)) + 1;
-            return output.Substring(at, output.IndexOf('\n', at) - at);
         }
 
         /// <summary>The instance id in the server's structured log.</summary>

@@ -29,8 +29,8 @@ namespace HotelTogether.Tests
             }
 
             using var invalid = Process.Server($"-port {port} -max-players 0 -token-signing-key {SigningKey}");
-            Assert.Contains("level=error", Line(invalid, "event=shutdown msg=\"-max-players 0 is below 1\""));
-            Line(invalid, "exiting (ConfigurationInvalid)");
+            Assert.Contains("level=error", invalid.WaitFor("event=shutdown msg=\"-max-players 0 is below 1\""));
+            invalid.WaitFor("exiting (ConfigurationInvalid)");
             WaitForExit(invalid);
             Assert.DoesNotContain("game server listening", invalid.Output);
         }
@@ -70,14 +70,14 @@ namespace HotelTogether.Tests
             using var server = Process.Server($"-port {Process.FreePort()} -health-port 0 {string.Join(' ', settings)}");
             if (!Started(server, "-> Running")) return;
             Assert.Contains("event=progression msg=\"shift=3 money=1234 reputation=4.5 upgrades=5\"", server.Output);
-            Assert.Contains($"session {session} running on {ServerId(server)}", Line(backend, "POST /v1/game-servers/session-started 200"));
-            Line(backend, "POST /v1/game-servers/heartbeat 200");
+            Assert.Contains($"session {session} running on {ServerId(server)}", backend.WaitFor("POST /v1/game-servers/session-started 200"));
+            backend.WaitFor("POST /v1/game-servers/heartbeat 200");
 
             Assert.Equal(0, kill(int.Parse(ServerId(server).Substring(ServerId(server).LastIndexOf('-') + 1)), 15));
-            Line(server, "Draining -> EndingSession");
+            server.WaitFor("Draining -> EndingSession");
             WaitForExit(server);
-            Assert.Contains($"session {session} ended (OperatorSignal)", Line(backend, "POST /v1/game-servers/session-ended 200"));
-            Assert.Contains($"server {ServerId(server)} gone (OperatorSignal)", Line(backend, "POST /v1/game-servers/shutdown 200"));
+            Assert.Contains($"session {session} ended (OperatorSignal)", backend.WaitFor("POST /v1/game-servers/session-ended 200"));
+            Assert.Contains($"server {ServerId(server)} gone (OperatorSignal)", backend.WaitFor("POST /v1/game-servers/shutdown 200"));
         }
 
         [Fact]
@@ -322,8 +322,8 @@ namespace HotelTogether.Tests
         {
             if (BetaAccess.IsExpired)
             {
-                Line(server, BetaAccess.ExpiredPlayerMessage);
-                Line(server, "exiting (MaxDurationReached)");
+                server.WaitFor(BetaAccess.ExpiredPlayerMessage);
+                server.WaitFor("exiting (MaxDurationReached)");
                 return false;
             }
             server.WaitFor(state);
