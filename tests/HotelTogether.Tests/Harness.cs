@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using HotelTogether.Backend;
+using HotelTogether.Config;
 using HotelTogether.Core;
 using UnityEngine;
 using UnityPlayer;
@@ -29,6 +30,8 @@ namespace HotelTogether.Tests
             Environment.SetEnvironmentVariable("HOTEL_TOGETHER_DATA", DataDir);
             Engine.Reset();
             ServiceFactory.Reset();
+            // A hosted game listens on a free port, so a game or server running beside the tests can't hold it.
+            EnvironmentConfig.Instance.LocalServerPort = Process.FreePort();
             // A new run reads its settings again (GameSettings loads once per process).
             typeof(GameSettings).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             UnityPlayer.Program.Boot();

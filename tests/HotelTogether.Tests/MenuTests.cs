@@ -1,14 +1,13 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using HotelTogether.Backend;
 using HotelTogether.Config;
 using HotelTogether.Core;
 using HotelTogether.Networking;
 using UnityEngine;
 using Xunit;
+using static HotelTogether.Tests.OnlineTests;
 
 namespace HotelTogether.Tests
 {
@@ -140,61 +139,40 @@ namespace HotelTogether.Tests
         [Fact]
         public void SessionEndedMessagesGiveTheReason()
         {
-            EnvironmentConfig env = ServiceFactory.Environment;
-            int configuredPort = env.LocalServerPort;
-            env.LocalServerPort = Process.FreePort();
-            try
+            using (var game = new Game())
             {
-                using (var game = new Game())
+                game.Do("click CREATE HOTEL");
+                if (BetaAccess.IsExpired)
                 {
-                    game.Do("click CREATE HOTEL");
-                    if (BetaAccess.IsExpired)
-                    {
-                        Assert.Contains(BetaAccess.ExpiredPlayerMessage, game.Do("wait 0.5", "screen"));
-                        return;
-                    }
-                    WaitReal(game, () => game.Screen().Contains("Session ended"), "the refusal");
-                    Assert.Contains("Could not connect", game.Screen());
-                    Assert.True(Usable(game.Do("click Back to menu", "screen"), "[CREATE HOTEL] (Panel/CreateButton)"));
-
-                    Assert.True(game.HostDevelopmentGame());
-                    string menu = game.Do("click LEAVE", "wait 0.5", "screen");
-                    Assert.True(Usable(menu, "[CREATE HOTEL] (Panel/CreateButton)"), menu);
-                    Assert.DoesNotContain("Session ended", menu);
+                    Assert.Contains(BetaAccess.ExpiredPlayerMessage, game.Do("wait 0.5", "screen"));
+                    return;
                 }
+                Until(game, () => game.Screen().Contains("Session ended"), "the refusal");
+                Assert.Contains("Could not connect", game.Screen());
+                Assert.True(Usable(game.Do("click Back to menu", "screen"), "[CREATE HOTEL] (Panel/CreateButton)"));
 
-                using (var game = new Game())
-                {
-                    using (Process server = Process.Server($"-port {env.LocalServerPort} -health-port 0 -token-signing-key {env.LocalTokenSigningKey}"))
-                    {
-                        server.WaitFor("game server listening");
-                        game.Do("click CREATE HOTEL");
-                        WaitReal(game, () => SessionManager.Instance.State == SessionState.Connected, "the connection");
-                        Assert.Contains("STAFF ROOM", game.Do("wait 0.5", "screen"));
-                    }
-                    WaitReal(game, () => game.Screen().Contains("Session ended"), "the disconnect");
-                    Assert.Contains("was lost", game.Screen());
-                }
+                Assert.True(game.HostDevelopmentGame());
+                string menu = game.Do("click LEAVE", "wait 0.5", "screen");
+                Assert.True(Usable(menu, "[CREATE HOTEL] (Panel/CreateButton)"), menu);
+                Assert.DoesNotContain("Session ended", menu);
             }
-            finally
+
+            using (var game = new Game())
             {
-                env.LocalServerPort = configuredPort;
+                EnvironmentConfig env = ServiceFactory.Environment;
+                using (Process server = Process.Server($"-port {env.LocalServerPort} -health-port 0 -token-signing-key {env.LocalTokenSigningKey}"))
+                {
+                    server.WaitFor("game server listening");
+                    game.Do("click CREATE HOTEL");
+                    Until(game, () => SessionManager.Instance.State == SessionState.Connected, "the connection");
+                    Assert.Contains("STAFF ROOM", game.Do("wait 0.5", "screen"));
+                }
+                Until(game, () => game.Screen().Contains("Session ended"), "the disconnect");
+                Assert.Contains("was lost", game.Screen());
             }
         }
 
         /// <summary>A button shown, interactable and not covered.</summary>
         private static bool Usable(string screen, string button) => screen.Split('\n').Any(line => line.Trim() == button);
-
-        /// <summary>Runs frames until the condition holds, in real time, for events from another process or socket.</summary>
-        private static void WaitReal(Game game, Func<bool> condition, string what)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out waiting for " + what + "\n" + game.Screen());
-                game.Loop.Frame();
-                Thread.Sleep(5);
-            }
-        }
     }
 }

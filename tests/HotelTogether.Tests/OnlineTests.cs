@@ -202,17 +202,15 @@ namespace HotelTogether.Tests
             return log.Substring(start, log.IndexOf(' ', start) - start);
         }
 
-        /// <summary>The game's environment settings for one test; they live for the whole run, so they are put back.</summary>
+        /// <summary>The game's environment settings for one test; they live for the whole run, so they are put back (each game picks its own port).</summary>
         internal sealed class Settings : IDisposable
         {
             private readonly EnvironmentConfig config = EnvironmentConfig.Instance;
             private readonly string backendUrl, signingKey;
-            private readonly int localPort;
 
             public Settings(string backendUrl, int localPort = 0, string signingKey = null)
             {
                 this.backendUrl = config.BackendUrl;
-                this.localPort = config.LocalServerPort;
                 this.signingKey = config.LocalTokenSigningKey;
                 config.BackendUrl = backendUrl;
                 if (localPort > 0) config.LocalServerPort = localPort;
@@ -223,7 +221,6 @@ namespace HotelTogether.Tests
             public void Dispose()
             {
                 config.BackendUrl = backendUrl;
-                config.LocalServerPort = localPort;
                 config.LocalTokenSigningKey = signingKey;
                 ServiceFactory.Reset();
             }
