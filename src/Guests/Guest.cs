@@ -235,6 +235,7 @@ namespace HotelTogether.Guests
         {
             State.Value = GuestState.CheckingOut;
             _room.ServerReleaseGuest();
+            RequestManager.Instance?.ServerClearRequestsForGuest(this);
 
             HotelEconomy economy = HotelEconomy.Instance;
             if (economy != null)

@@ -140,8 +140,10 @@ namespace HotelTogether.Tests
             using var game = new Game(Saved("{\"Version\":1,\"Money\":100,\"Reputation\":45,\"ShiftNumber\":2}"));
             if (!game.HostDevelopmentGame()) return;
             ShiftManager shift = ShiftManager.Instance;
+            // A room left dirty is reset for the new shift, which cleans no room.
+            RoomRegistry.Instance.GetRoom(0).ServerAddMess(60f);
             game.Do("click START SHIFT");
-            Assert.Equal((ShiftPhase.PreShift, DayModifier.RainyDay), (shift.Phase.Value, shift.CurrentDay.Value));
+            Assert.Equal((ShiftPhase.PreShift, DayModifier.RainyDay, 0), (shift.Phase.Value, shift.CurrentDay.Value, HotelEconomy.Instance.Stats.Value.RoomsCleaned));
             Assert.Equal(ShiftObjectiveType.ZeroWalkouts, shift.SecondaryObjective.Value.Type);
 
             foreach (var (phase, seconds) in new[] { (ShiftPhase.Open, 130f), (ShiftPhase.Peak, 130f), (ShiftPhase.Closing, 60f) })
