@@ -3,7 +3,7 @@
 //                                  Parent/Name path) matches, case-insensitive, unless a full-screen panel drawn
 //                                  over it blocks the pointer
 //   type <field> <text>            sets the text of the active, interactable, uncovered InputField whose GameObject
-//                                  name or placeholder matches (raising onValueChanged and onEndEdit)
+//                                  name or placeholder matches
 //   key <key>                      presses a key for one frame (down one frame, up the next): w, e, q, g, 1, esc...
 //   hold <key> <seconds>           holds a key down that long
 //   look <dx> <dy>                 mouse movement for one frame, then one more frame (dx > 0 turns right, dy > 0 up)
@@ -146,7 +146,6 @@ namespace UnityPlayer
                 }
 
                 node.Field.text = string.Join(" ", words.Skip(count));
-                node.Field.onEndEdit.Invoke(node.Field.text);
                 return;
             }
 
@@ -321,7 +320,7 @@ namespace UnityPlayer
                 n = "digit" + n;
             }
 
-            n = n switch { "esc" => "escape", "return" => "enter", "shift" => "leftshift", "ctrl" => "leftctrl", "alt" => "leftalt", _ => n };
+            n = n switch { "esc" => "escape", _ => n };
             if (Enum.TryParse(n, true, out key) && key != Key.None)
             {
                 return true;

@@ -246,9 +246,17 @@ namespace HotelTogether.Tests
             Assert.Equal((0, 0), (requests.ActiveCount, economy.Stats.Value.RequestsFailed));
 
             // A request lasts at least 5 s; failing costs the towel's penalties (reputation 1.2, satisfaction 25).
-            RequestDefinition hurried = Object.Instantiate(towel);
-            hurried.DurationSeconds = 1f;
-            requests.ServerCreateRequest(hurried, 3, guest);
+            float duration = towel.DurationSeconds;
+            towel.DurationSeconds = 1f;
+            try
+            {
+                requests.ServerCreateRequest(towel, 3, guest);
+            }
+            finally
+            {
+                towel.DurationSeconds = duration;
+            }
+
             game.Do("wait 4.8");
             Assert.Equal(1, requests.ActiveCount);
             game.Do("wait 0.4");

@@ -7,15 +7,13 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None, Enter,
+        None,
         A, D, E, G, Q, S, W,
         Digit1, Digit2,
-        LeftShift, LeftAlt, LeftCtrl, Escape,
+        Escape,
     }
 
-    public abstract class InputDevice { }
-
-    public sealed class Keyboard : InputDevice
+    public sealed class Keyboard
     {
         private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
 
@@ -55,7 +53,7 @@ namespace UnityEngine.InputSystem
         public KeyControl digit2Key => keys[Key.Digit2];
     }
 
-    public sealed class Mouse : InputDevice
+    public sealed class Mouse
     {
         private Vector2 pendingDelta;
 

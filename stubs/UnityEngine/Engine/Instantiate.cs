@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
@@ -13,7 +12,6 @@ namespace UnityEngine
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceRoot = original is GameObject g ? g : (original as Component)?.gameObject;
-            if (sourceRoot == null) return CloneAsset(original);
 
             if (!placed && parent == null && sourceRoot.transform.parentRef != null)
             {
@@ -51,7 +49,7 @@ namespace UnityEngine
 
         private static GameObject CopyHierarchy(GameObject source, Dictionary<Object, Object> map, List<GameObject> copies)
         {
-            var copy = new GameObject(source.name) { building = true, tag = source.tag, layer = source.layer };
+            var copy = new GameObject(source.name) { building = true, tag = source.tag };
             copy.active = source.active;
             copies.Add(copy);
             map[source] = copy;
@@ -74,23 +72,6 @@ namespace UnityEngine
                 copy.transform.children.Add(cc.transform);
             }
 
-            return copy;
-        }
-
-        /// <summary>ScriptableObjects, materials and other assets: a new instance with the serialized fields copied.</summary>
-        private static Object CloneAsset(Object original)
-        {
-            Object copy;
-            if (original is Material m) copy = new Material(m);
-            else
-            {
-                var ctor = original.GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                copy = ctor != null ? (Object)ctor.Invoke(null) : (Object)RuntimeHelpers.GetUninitializedObject(original.GetType());
-                CopyFields(original, copy, new Dictionary<Object, Object>());
-            }
-
-            copy.name = original.name + "(Clone)";
-            if (copy is ScriptableObject so) ScriptableObject.Created(so);
             return copy;
         }
 

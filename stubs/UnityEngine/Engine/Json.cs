@@ -1,4 +1,4 @@
-// Stand-in for Unity's JsonUtility: public and [SerializeField] fields, nested [Serializable] types, arrays and lists, enums as ints; fields missing from the text keep their values.
+// Stand-in for Unity's JsonUtility: public and [SerializeField] fields, nested [Serializable] types, arrays, enums as ints; fields missing from the text keep their values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -38,10 +38,9 @@ namespace UnityEngine
 
         internal static bool IsSerializable(Type t)
         {
-            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal)) return true;
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return true;
             if (typeof(Object).IsAssignableFrom(t)) return true;
             if (t.IsArray) return t.GetArrayRank() == 1 && IsSerializable(t.GetElementType());
-            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializable(t.GetGenericArguments()[0]);
             if (typeof(Delegate).IsAssignableFrom(t) || t.IsAbstract || t.IsInterface || t.IsGenericTypeDefinition) return false;
             return t.IsDefined(typeof(SerializableAttribute), false);
         }
@@ -67,18 +66,8 @@ namespace UnityEngine
             {
                 foreach (var f in SerializedFields(obj.GetType()))
                 {
-                    var value = f.GetValue(obj);
-                    if (value is Object o && !(value is ScriptableObject))
-                    {
-                        w.WritePropertyName(f.Name);
-                        w.WriteStartObject();
-                        w.WriteNumber("instanceID", o == null ? 0 : o.GetInstanceID());
-                        w.WriteEndObject();
-                        continue;
-                    }
-
                     w.WritePropertyName(f.Name);
-                    WriteValue(w, value, f.FieldType, depth);
+                    WriteValue(w, f.GetValue(obj), f.FieldType, depth);
                 }
             }
 
@@ -92,7 +81,7 @@ namespace UnityEngine
                 case null when type == typeof(string):
                     w.WriteStringValue("");
                     return;
-                case null when type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)):
+                case null when type.IsArray:
                     w.WriteStartArray();
                     w.WriteEndArray();
                     return;
@@ -119,18 +108,9 @@ namespace UnityEngine
                     if (double.IsFinite(d)) w.WriteNumberValue(d);
                     else w.WriteNumberValue(0);
                     return;
-                case char c:
-                    w.WriteNumberValue(c);
-                    return;
-                case ulong ul:
-                    w.WriteNumberValue(ul);
-                    return;
-                case decimal m:
-                    w.WriteNumberValue(m);
-                    return;
                 case IList list when !(value is string):
                     w.WriteStartArray();
-                    var elementType = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                    var elementType = type.GetElementType();
                     foreach (var item in list) WriteValue(w, item, elementType, depth + 1);
                     w.WriteEndArray();
                     return;
@@ -203,15 +183,12 @@ namespace UnityEngine
             }
 
             if (type == typeof(bool)) return v.ValueKind == JsonValueKind.True || (v.ValueKind == JsonValueKind.Number && v.GetDouble() != 0);
-            if (type.IsPrimitive || type == typeof(decimal))
+            if (type.IsPrimitive)
             {
                 if (v.ValueKind == JsonValueKind.String) return Convert.ChangeType(double.Parse(v.GetString(), System.Globalization.CultureInfo.InvariantCulture), type);
                 if (v.ValueKind != JsonValueKind.Number) return existing;
                 if (type == typeof(float)) return v.GetSingle();
                 if (type == typeof(double)) return v.GetDouble();
-                if (type == typeof(decimal)) return v.GetDecimal();
-                if (type == typeof(ulong)) return v.TryGetUInt64(out var ul) ? ul : (ulong)v.GetDouble();
-                if (type == typeof(char)) return (char)v.GetInt32();
                 return v.TryGetInt64(out var l) ? Convert.ChangeType(l, type) : Convert.ChangeType(Math.Truncate(v.GetDouble()), type);
             }
 
@@ -225,25 +202,15 @@ namespace UnityEngine
                 return array;
             }
 
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                if (v.ValueKind != JsonValueKind.Array) return existing;
-                var elementType = type.GetGenericArguments()[0];
-                var list = (IList)Activator.CreateInstance(type);
-                foreach (var x in v.EnumerateArray()) list.Add(ReadValue(x, elementType, DefaultFor(elementType)));
-                return list;
-            }
-
             if (typeof(ScriptableObject).IsAssignableFrom(type))
             {
-                if (v.ValueKind != JsonValueKind.Object || v.TryGetProperty("instanceID", out _)) return existing;
+                if (v.ValueKind != JsonValueKind.Object) return existing;
                 var so = (ScriptableObject)Activator.CreateInstance(type, true);
                 ReadInto(v, so);
                 ScriptableObject.Created(so);
                 return so;
             }
 
-            if (typeof(Object).IsAssignableFrom(type)) return existing;
             if (v.ValueKind != JsonValueKind.Object) return existing;
             return ReadInto(v, existing ?? New(type));
         }
@@ -251,7 +218,7 @@ namespace UnityEngine
         private static object DefaultFor(Type type)
         {
             if (type == typeof(string) || typeof(Object).IsAssignableFrom(type)) return null;
-            return type.IsArray || type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? null : type.IsPrimitive || type.IsEnum ? Activator.CreateInstance(type) : New(type);
+            return type.IsArray ? null : type.IsPrimitive || type.IsEnum ? Activator.CreateInstance(type) : New(type);
         }
     }
 }

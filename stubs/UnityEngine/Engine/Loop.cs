@@ -15,7 +15,6 @@ namespace UnityEngine
         public static double timeAsDouble { get; internal set; }
         public static double unscaledTimeAsDouble { get; internal set; }
         public static double realtimeSinceStartupAsDouble { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     /// <summary>Stand-in only: drives the frame loop and object lifetimes (Unity's player loop has no public counterpart).</summary>
@@ -25,7 +24,6 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static MonoBehaviour[] sorted = Array.Empty<MonoBehaviour>();
         private static bool sortedDirty;
-        private static long nextOrder;
         private static readonly List<(Object obj, double due)> pendingDestroys = new List<(Object, double)>();
         private static LoopSyncContext syncContext;
 
@@ -45,7 +43,7 @@ namespace UnityEngine
         {
             if (syncContext == null || SynchronizationContext.Current != syncContext) InstallSyncContext();
             Pump();
-            Time.deltaTime = FrameTime * Time.timeScale;
+            Time.deltaTime = FrameTime;
             Time.timeAsDouble += Time.deltaTime;
             Time.unscaledTimeAsDouble += FrameTime;
             Time.realtimeSinceStartupAsDouble += FrameTime;
@@ -91,7 +89,6 @@ namespace UnityEngine
             syncContext = null;
             InstallSyncContext();
             Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.realtimeSinceStartupAsDouble = 0;
-            Time.timeScale = 1f;
             Time.deltaTime = FrameTime;
             InputSystem.Keyboard.current.Clear();
             InputSystem.Mouse.current.Clear();
@@ -112,15 +109,12 @@ namespace UnityEngine
             }
         }
 
-        internal static bool OnLoopThread => syncContext == null || syncContext.Thread == Thread.CurrentThread;
-
         // ---- object registry and lifetimes (used by Object, GameObject, Transform) ----
 
         internal static void Register(GameObject go) => objects.Add(go);
 
         internal static void RegisterBehaviour(MonoBehaviour b)
         {
-            b.order = nextOrder++;
             behaviours.Add(b);
             sortedDirty = true;
         }
@@ -138,7 +132,7 @@ namespace UnityEngine
         {
             if (sortedDirty)
             {
-                sorted = behaviours.OrderBy(b => Messages.Of(b.GetType()).ExecutionOrder).ThenBy(b => b.order).ToArray();
+                sorted = behaviours.ToArray();
                 sortedDirty = false;
             }
 
@@ -271,19 +265,6 @@ namespace UnityEngine
             }
 
             public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
-
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (Thread.CurrentThread == Thread)
-                {
-                    d(state);
-                    return;
-                }
-
-                using var done = new ManualResetEventSlim();
-                queue.Enqueue((s => { try { d(s); } finally { done.Set(); } }, state));
-                done.Wait();
-            }
 
             public override SynchronizationContext CreateCopy() => this;
 

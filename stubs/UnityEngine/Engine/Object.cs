@@ -47,7 +47,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, true, position, rotation);
 
         public static void Destroy(Object obj) => Engine.QueueDestroy(obj, 0f);
@@ -93,7 +92,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
-        internal long order;
     }
 
     public class ScriptableObject : Object
@@ -113,8 +111,6 @@ namespace UnityEngine
         internal bool templateRoot;
         internal bool building;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -129,7 +125,6 @@ namespace UnityEngine
 
         public Transform transform => transformRef;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => active;
 
         public bool activeInHierarchy
@@ -170,10 +165,7 @@ namespace UnityEngine
         {
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                {
-                    if (t != null && GetComponent(t) == null) AddComponent(t);
-                }
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             }
 
             if (componentType == typeof(RectTransform))
@@ -286,7 +278,6 @@ namespace UnityEngine
         private static readonly Dictionary<Type, Messages> cache = new Dictionary<Type, Messages>();
 
         public MethodInfo Awake, Start, Update, LateUpdate, OnEnable, OnDisable, OnDestroy, OnApplicationQuit;
-        public int ExecutionOrder;
 
         public static Messages Of(Type type)
         {
@@ -299,7 +290,6 @@ namespace UnityEngine
                     LateUpdate = Find(type, "LateUpdate"),
                     OnEnable = Find(type, "OnEnable"), OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
                     OnApplicationQuit = Find(type, "OnApplicationQuit"),
-                    ExecutionOrder = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
                 };
                 cache[type] = m;
                 return m;

@@ -32,7 +32,6 @@ namespace UnityEngine
             string text = message?.ToString() ?? "Null";
             string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "Warning: " : "Error: ";
             Console.WriteLine(prefix + text);
-            Application.RaiseLog(text, type == LogType.Exception || type == LogType.Error ? Environment.StackTrace : "", type);
         }
 
         public static void Log(object message) => Write(LogType.Log, message, null);
@@ -47,8 +46,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
         private static bool quitInProgress;
 
         public static string version => "0.1.0";
@@ -80,13 +77,10 @@ namespace UnityEngine
         public static int ExitCode { get; private set; }
 
         public static event Func<bool> wantsToQuit;
-        public static event Action quitting;
-        public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
 
         public static void Quit() => Quit(0);
 
-        /// <summary>Asks wantsToQuit (any false cancels); then sends OnApplicationQuit to live scripts, raises quitting, saves PlayerPrefs and sets QuitRequested.</summary>
+        /// <summary>Asks wantsToQuit (any false cancels); then sends OnApplicationQuit to live scripts, saves PlayerPrefs and sets QuitRequested.</summary>
         public static void Quit(int exitCode)
         {
             if (quitInProgress || QuitRequested) return;
@@ -103,7 +97,6 @@ namespace UnityEngine
             try
             {
                 foreach (var b in Engine.Find<MonoBehaviour>(true).ToList()) Messages.Call(b, Messages.Of(b.GetType()).OnApplicationQuit);
-                quitting?.Invoke();
                 PlayerPrefs.Save();
             }
             finally
@@ -114,12 +107,6 @@ namespace UnityEngine
         }
 
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
-
-        internal static void RaiseLog(string condition, string stackTrace, LogType type)
-        {
-            if (Engine.OnLoopThread) logMessageReceived?.Invoke(condition, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
-        }
     }
 
     public static class PlayerPrefs
@@ -195,37 +182,15 @@ namespace UnityEngine
         }
     }
 
-    public class TextAsset : Object
-    {
-        public TextAsset() : this("") { }
-
-        public TextAsset(string text)
-        {
-            this.text = text;
-        }
-
-        public string text { get; }
-        public override string ToString() => text;
-    }
-
     public static class Resources
     {
         private static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        /// <summary>Reads Resources/&lt;path&gt;.json beside the program into a new T (TextAsset: the file's text, any extension); null if missing.</summary>
-        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-
-        public static Object Load(string path, Type systemTypeInstance)
+        /// <summary>Reads Resources/&lt;path&gt;.json beside the program into a new T; null if missing.</summary>
+        public static T Load<T>(string path) where T : Object
         {
             string file = Path.Combine(Root, path + ".json");
-            if (systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object))
-            {
-                string dir = Path.GetDirectoryName(Path.Combine(Root, path));
-                string any = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*").OrderBy(f => f).FirstOrDefault() : null;
-                return any == null ? null : new TextAsset(File.ReadAllText(any)) { name = Path.GetFileName(path) };
-            }
-
-            return File.Exists(file) ? Read(file, systemTypeInstance) : null;
+            return File.Exists(file) ? (T)Read(file, typeof(T)) : null;
         }
 
         private static Object Read(string file, Type type)
@@ -259,9 +224,9 @@ namespace UnityEngine
 
         public static Resolution[] resolutions { get; } =
         {
-            new Resolution { width = 1280, height = 720, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
-            new Resolution { width = 1600, height = 900, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
-            new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
+            new Resolution { width = 1280, height = 720 },
+            new Resolution { width = 1600, height = 900 },
+            new Resolution { width = 1920, height = 1080 },
         };
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
@@ -341,17 +306,8 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
 
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
-    public class DefaultExecutionOrder : Attribute
-    {
-        public DefaultExecutionOrder(int order) => this.order = order;
-        public int order { get; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]

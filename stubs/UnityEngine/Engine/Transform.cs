@@ -1,10 +1,9 @@
 // Stand-in for Unity's Transform and RectTransform: the hierarchy, local and world position, rotation and scale, and UI rect data.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentRef;
         internal readonly List<Transform> children = new List<Transform>();
@@ -28,11 +27,11 @@ namespace UnityEngine
             set => localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parentRef == null ? localScl : Vector3.Scale(parentRef.lossyScale, localScl);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 right => rotation * Vector3.right;
 
         public Transform parent { get => parentRef; set => SetParent(value, true); }
 
@@ -87,8 +86,6 @@ namespace UnityEngine
             var local = parentRef == null ? p : parentRef.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(localRot) * (local - localPos), localScl);
         }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         /// <summary>Puts a RectTransform in this transform's place (same object, parent, siblings, children and local values).</summary>
         internal void ReplaceWith(Transform t)

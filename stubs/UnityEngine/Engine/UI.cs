@@ -15,18 +15,11 @@ namespace UnityEngine
         [field: SerializeField] public int sortingOrder { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
     }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        [field: SerializeField] public bool interactable { get; set; } = true;
-        [field: SerializeField] public bool ignoreParentGroups { get; set; }
-    }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase
     {
@@ -41,15 +34,6 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (UnityAction l in listeners.ToArray()) l();
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> l in listeners.ToArray()) l(arg0);
         }
     }
 }
@@ -104,22 +88,7 @@ namespace UnityEngine.UI
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         [field: SerializeField] public Graphic targetGraphic { get; set; }
 
-        /// <summary>Interactable and not blocked by a non-interactable CanvasGroup above it (as Unity).</summary>
-        public virtual bool IsInteractable()
-        {
-            if (!m_Interactable) return false;
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var group = t.GetComponent<CanvasGroup>();
-                if (group != null && group.enabled)
-                {
-                    if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) break;
-                }
-            }
-
-            return true;
-        }
+        public virtual bool IsInteractable() => m_Interactable;
     }
 
     public class Button : Selectable
@@ -134,38 +103,15 @@ namespace UnityEngine.UI
     {
         public enum ContentType { Standard, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin }
         public enum InputType { Standard, Password }
-        public enum CharacterValidation { None, Integer, Decimal, Alphanumeric, Name, EmailAddress }
-        public enum LineType { SingleLine }
-
-        [Serializable]
-        public class OnChangeEvent : UnityEvent<string> { }
-
-        [Serializable]
-        public class SubmitEvent : UnityEvent<string> { }
 
         [SerializeField] private string m_Text = "";
         [SerializeField] private Text m_TextComponent;
         [SerializeField] private Graphic m_Placeholder;
         [SerializeField] private ContentType m_ContentType;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        [field: SerializeField] public int characterLimit { get; set; }
-        [field: SerializeField] public LineType lineType { get; set; }
         [field: SerializeField] public InputType inputType { get; set; }
         [field: SerializeField] public char asteriskChar { get; set; } = '*';
         [field: SerializeField] public bool readOnly { get; set; }
-
-        public CharacterValidation characterValidation => m_ContentType switch
-        {
-            ContentType.IntegerNumber => CharacterValidation.Integer,
-            ContentType.Pin => CharacterValidation.Integer,
-            ContentType.DecimalNumber => CharacterValidation.Decimal,
-            ContentType.Alphanumeric => CharacterValidation.Alphanumeric,
-            ContentType.Name => CharacterValidation.Name,
-            ContentType.EmailAddress => CharacterValidation.EmailAddress,
-            _ => CharacterValidation.None,
-        };
 
         public ContentType contentType
         {
@@ -198,52 +144,19 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Setting the text applies the line type, validation and character limit, then raises onValueChanged when it changed (as Unity).</summary>
+        /// <summary>Setting the text drops line breaks and tabs (a single-line field, as Unity).</summary>
         public string text
         {
             get => m_Text;
-            set => SetText(value, true);
+            set => SetText(value);
         }
 
-        private void SetText(string value, bool notify)
+        private void SetText(string value)
         {
-            string v = value ?? "";
-            if (lineType == LineType.SingleLine) v = v.Replace("\n", "").Replace("\t", "");
-            if (characterValidation != CharacterValidation.None)
-            {
-                var sb = new System.Text.StringBuilder();
-                foreach (char c in v)
-                {
-                    if (Valid(sb.ToString(), c)) sb.Append(c);
-                }
-
-                v = sb.ToString();
-            }
-
-            if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+            string v = (value ?? "").Replace("\n", "").Replace("\t", "");
             if (v == m_Text) return;
             m_Text = v;
             Refresh();
-            if (notify) onValueChanged.Invoke(v);
-        }
-
-        private bool Valid(string before, char c)
-        {
-            switch (characterValidation)
-            {
-                case CharacterValidation.Integer:
-                    return char.IsDigit(c) || (c == '-' && before.Length == 0);
-                case CharacterValidation.Decimal:
-                    return char.IsDigit(c) || (c == '-' && before.Length == 0) || ((c == '.' || c == ',') && !before.Contains('.') && !before.Contains(','));
-                case CharacterValidation.Alphanumeric:
-                    return char.IsLetterOrDigit(c);
-                case CharacterValidation.Name:
-                    return char.IsLetter(c) || c == ' ' || c == '\'' || c == '-';
-                case CharacterValidation.EmailAddress:
-                    return char.IsLetterOrDigit(c) || "@.!#$%&'*+-/=?^_`{|}~".IndexOf(c) >= 0;
-                default:
-                    return true;
-            }
         }
 
         /// <summary>Shows the text (asterisks for passwords) in textComponent, and the placeholder only while the text is empty.</summary>

@@ -13,7 +13,6 @@ namespace Unity.Netcode
         public NetworkPrefabs Prefabs = new NetworkPrefabs();
         public bool ConnectionApproval;
         public byte[] ConnectionData = Array.Empty<byte>();
-        public uint TickRate = 30;
     }
 
     [Serializable]
@@ -51,13 +50,11 @@ namespace Unity.Netcode
 
     public struct NetworkTime
     {
-        public NetworkTime(uint tickRate, double timeSec)
+        public NetworkTime(double timeSec)
         {
-            TickRate = tickRate;
             Time = timeSec;
         }
 
-        public uint TickRate { get; }
         public double Time { get; }
     }
 }

@@ -25,10 +25,6 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        public event Action OnServerStarted;
-        public event Action<bool> OnServerStopped;
-        public event Action OnClientStarted;
-        public event Action<bool> OnClientStopped;
 
         private NetworkSpawnManager spawnManager;
         private readonly Dictionary<ulong, NetworkClient> connectedClients = new Dictionary<ulong, NetworkClient>();
@@ -55,8 +51,6 @@ namespace Unity.Netcode
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public Vector3? Position;
-            public Quaternion? Rotation;
             public bool Pending;
             public string Reason;
         }
@@ -72,7 +66,7 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedClientsIds;
 
         /// <summary>Seconds of Time.timeAsDouble since this manager started; the client's own clock on another process.</summary>
-        public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, IsListening ? Time.timeAsDouble - startTime : 0);
+        public NetworkTime ServerTime => new NetworkTime(IsListening ? Time.timeAsDouble - startTime : 0);
 
         private void OnEnable()
         {
@@ -125,7 +119,6 @@ namespace Unity.Netcode
             transport.StartClient(NetworkConfig.ConnectionData ?? Array.Empty<byte>(),
                 (approved, clientId, reason) => post(() => ClientOnMessage(approved, clientId, reason)),
                 failure => post(() => ClientDisconnected(failure ?? "Connection to the server was lost")));
-            OnClientStarted?.Invoke();
             return true;
         }
 
@@ -158,10 +151,8 @@ namespace Unity.Netcode
                 }
             }
 
-            OnServerStarted?.Invoke();
             if (host)
             {
-                OnClientStarted?.Invoke();
                 ConnectionApprovalResponse response = Approve(ServerClientId, NetworkConfig.ConnectionData);
                 if (!response.Approved)
                 {
@@ -238,7 +229,7 @@ namespace Unity.Netcode
             connectedClientsIds.Add(clientId);
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
             {
-                GameObject player = Instantiate(NetworkConfig.PlayerPrefab, response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
+                GameObject player = Instantiate(NetworkConfig.PlayerPrefab, Vector3.zero, Quaternion.identity);
                 player.GetComponent<NetworkObject>().SpawnInternal(this, clientId, true, false);
             }
 
@@ -317,8 +308,7 @@ namespace Unity.Netcode
 
         /// <summary>
         /// Takes effect at once: despawns every spawned object (destroying those spawned at run
-        /// time, keeping scene objects for the next start), closes the transport, then raises
-        /// OnClientStopped and OnServerStopped.
+        /// time, keeping scene objects for the next start) and closes the transport.
         /// </summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
@@ -329,7 +319,6 @@ namespace Unity.Netcode
 
             shutdownInProgress = true;
             bool wasServer = isServer;
-            bool wasClient = isClient;
             session++;
             (NetworkConfig.NetworkTransport as UnityTransport)?.Stop(wasServer ? "Disconnected by server" : null);
             foreach (NetworkObject spawned in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
@@ -344,15 +333,6 @@ namespace Unity.Netcode
             isClient = false;
             isConnectedClient = false;
             shutdownInProgress = false;
-            if (wasClient)
-            {
-                OnClientStopped?.Invoke(wasServer);
-            }
-
-            if (wasServer)
-            {
-                OnServerStopped?.Invoke(wasClient);
-            }
         }
     }
 }
