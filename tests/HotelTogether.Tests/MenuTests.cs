@@ -148,7 +148,7 @@ namespace HotelTogether.Tests
                     return;
                 }
                 Until(game, () => game.Screen().Contains("Session ended"), "the refusal");
-                Assert.Contains("Could not connect", game.Screen());
+                Assert.Contains("Could not connect to the hotel.", game.Screen());
                 Assert.True(Usable(game.Do("click Back to menu", "screen"), "[CREATE HOTEL] (Panel/CreateButton)"));
 
                 Assert.True(game.HostDevelopmentGame());
@@ -168,7 +168,7 @@ namespace HotelTogether.Tests
                     Assert.Contains("STAFF ROOM", game.Do("wait 0.5", "screen"));
                 }
                 Until(game, () => game.Screen().Contains("Session ended"), "the disconnect");
-                Assert.Contains("was lost", game.Screen());
+                Assert.Contains("The connection to the hotel was lost.", game.Screen());
             }
         }
 

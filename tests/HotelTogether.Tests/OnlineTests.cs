@@ -58,7 +58,7 @@ namespace HotelTogether.Tests
 
             game.Do("click CREATE HOTEL");
             if (Expired(game)) return;
-            Until(game, () => game.Screen().Contains($"Could not connect to 127.0.0.1:{nobody}"), "the local server's absence");
+            Until(game, () => game.Screen().Contains("Could not connect to the hotel."), "the local server's absence");
             Assert.Contains("Signed in (legacy guest", game.Screen());
         }
 

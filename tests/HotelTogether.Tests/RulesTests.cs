@@ -250,15 +250,8 @@ namespace HotelTogether.Tests
             // A request lasts at least 5 s; failing costs the towel's penalties (reputation 1.2, satisfaction 25).
             float duration = towel.DurationSeconds;
             towel.DurationSeconds = 1f;
-            try
-            {
-                requests.ServerCreateRequest(towel, 3, guest);
-            }
-            finally
-            {
-                towel.DurationSeconds = duration;
-            }
-
+            requests.ServerCreateRequest(towel, 3, guest);
+            towel.DurationSeconds = duration;
             game.Do("wait 4.8");
             Assert.Equal(1, requests.ActiveCount);
             game.Do("wait 0.4");

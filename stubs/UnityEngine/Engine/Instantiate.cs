@@ -1,6 +1,5 @@
 // Stand-in for Unity's Object.Instantiate: a deep copy of a hierarchy with new component instances, serialized fields copied and references into the copied hierarchy remapped.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -8,17 +7,10 @@ namespace UnityEngine
 {
     internal static class Cloner
     {
-        public static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
+        public static Object Clone(Object original, Vector3 position, Quaternion rotation)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceRoot = original is GameObject g ? g : (original as Component)?.gameObject;
-
-            if (!placed && parent == null && sourceRoot.transform.parentRef != null)
-            {
-                placed = true;
-                position = sourceRoot.transform.position;
-                rotation = sourceRoot.transform.rotation;
-            }
 
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             var copies = new List<GameObject>();
@@ -29,19 +21,8 @@ namespace UnityEngine
                 if (pair.Key is Component src && !(src is Transform)) CopyFields(src, pair.Value, map);
             }
 
-            var t = root.transform;
-            if (parent != null)
-            {
-                t.parentRef = parent;
-                parent.children.Add(t);
-            }
-
-            if (placed)
-            {
-                t.position = position;
-                t.rotation = rotation;
-            }
-
+            root.transform.position = position;
+            root.transform.rotation = rotation;
             foreach (var copy in copies) copy.building = false;
             Engine.HierarchyChanged(root);
             return map[original];
@@ -97,14 +78,10 @@ namespace UnityEngine
                     var newArray = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
                     for (int i = 0; i < array.Length; i++) newArray.SetValue(CopyValue(array.GetValue(i), null, map), i);
                     return newArray;
-                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
-                    var newList = (IList)Activator.CreateInstance(value.GetType());
-                    foreach (var item in list) newList.Add(CopyValue(item, null, map));
-                    return newList;
             }
 
             var type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || type == typeof(decimal)) return value;
+            if (type.IsPrimitive || type.IsEnum) return value;
             if (type.IsValueType)
             {
                 var boxed = RuntimeHelpers.GetObjectValue(value);

@@ -27,21 +27,17 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 #endif
 
-        private static void Write(LogType type, object message, Object context)
-        {
-            string text = message?.ToString() ?? "Null";
-            string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "Warning: " : "Error: ";
-            Console.WriteLine(prefix + text);
-        }
+        /// <summary>The message as given, as Unity's player log writes it.</summary>
+        private static void Write(object message) => Console.WriteLine(message?.ToString() ?? "Null");
 
-        public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
+        public static void Log(object message) => Write(message);
+        public static void Log(object message, Object context) => Write(message);
+        public static void LogWarning(object message) => Write(message);
+        public static void LogWarning(object message, Object context) => Write(message);
+        public static void LogError(object message) => Write(message);
+        public static void LogError(object message, Object context) => Write(message);
+        public static void LogException(Exception exception) => Write(exception);
+        public static void LogException(Exception exception, Object context) => Write(exception);
     }
 
     public static class Application

@@ -118,7 +118,7 @@ namespace Unity.Netcode
             Action<Action> post = Poster();
             transport.StartClient(NetworkConfig.ConnectionData ?? Array.Empty<byte>(),
                 (approved, clientId, reason) => post(() => ClientOnMessage(approved, clientId, reason)),
-                failure => post(() => ClientDisconnected(failure ?? "Connection to the server was lost")));
+                () => post(() => ClientDisconnected(null)));
             return true;
         }
 
@@ -318,9 +318,8 @@ namespace Unity.Netcode
             }
 
             shutdownInProgress = true;
-            bool wasServer = isServer;
             session++;
-            (NetworkConfig.NetworkTransport as UnityTransport)?.Stop(wasServer ? "Disconnected by server" : null);
+            (NetworkConfig.NetworkTransport as UnityTransport)?.Stop();
             foreach (NetworkObject spawned in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
             {
                 spawned.DespawnInternal(spawned.IsSceneObject != true);

@@ -108,8 +108,8 @@ namespace Unity.Netcode.Transports.UTP
             onClosed(link);
         }
 
-        /// <summary>onClosed gets a reason when the connection could not be made, null when an open connection closed.</summary>
-        internal void StartClient(byte[] payload, Action<bool, ulong, string> onMessage, Action<string> onClosed)
+        /// <summary>onClosed is called when the connection could not be made or an open connection closed; the reason is the server's alone.</summary>
+        internal void StartClient(byte[] payload, Action<bool, ulong, string> onMessage, Action onClosed)
         {
             var tcp = new TcpClient();
             clientTcp = tcp;
@@ -140,13 +140,14 @@ namespace Unity.Netcode.Transports.UTP
                 catch (Exception e)
                 {
                     tcp.Close();
-                    onClosed(connected ? null : $"Could not connect to {address}:{port} ({e.GetBaseException().Message})");
+                    if (!connected) Debug.Log($"[UnityTransport] Could not connect to {address}:{port} ({e.GetBaseException().Message})");
+                    onClosed();
                 }
             });
         }
 
-        /// <summary>Closes the listener and every link; a server sends the reason to its clients first.</summary>
-        internal void Stop(string reason)
+        /// <summary>Closes the listener and every link; a server tells its clients first, with no reason.</summary>
+        internal void Stop()
         {
             listener?.Stop();
             listener = null;
@@ -156,7 +157,7 @@ namespace Unity.Netcode.Transports.UTP
             {
                 foreach (TcpLink link in serverLinks)
                 {
-                    link.Send(false, link.ClientId, reason);
+                    link.Send(false, link.ClientId, null);
                     link.Close();
                 }
 
