@@ -258,6 +258,13 @@ namespace HotelTogether.Tests
             Assert.Equal((0, 1), (requests.ActiveCount, economy.Stats.Value.RequestsFailed));
             Assert.Equal(44.4f, economy.Reputation.Value, 3);
             Assert.Equal(57f, guest.Satisfaction.Value);
+
+            // A guest's requests end when it checks out, so none pays after it has gone.
+            HotelRoom room1 = RoomRegistry.Instance.ServerAssignAvailableRoom(guest);
+            guest.ServerCheckIn(room1);
+            requests.ServerCreateRequest(towel, room1.RoomIndex, guest);
+            guest.ServerFinishStayEarly();
+            Assert.False(requests.TryGetRoomRequest(room1.RoomIndex, out _));
         }
 
         [Fact]
