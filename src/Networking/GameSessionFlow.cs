@@ -26,6 +26,9 @@ namespace HotelTogether.Networking
         /// <summary>Progress while busy, the reason after a failure; null otherwise.</summary>
         public string StatusText { get; private set; }
 
+        /// <summary>The join code of the session this client is in, for friends to join with; null when it has none.</summary>
+        public string JoinCode { get; private set; }
+
         public bool IsBusy =>
             State == ClientFlowState.Authenticating || State == ClientFlowState.CreatingSession ||
             State == ClientFlowState.JoiningSession || State == ClientFlowState.WaitingForServer ||
@@ -186,8 +189,16 @@ namespace HotelTogether.Networking
                 }
 
                 _sessionId = result.Session.SessionId;
+                JoinCode = result.Session.JoinCode;
+                string playerId = auth.Identity?.PlayerId;
+                // The development identity was needed only to mint the join token, so the next
+                // create or join signs in the same way again.
+                if (!sessions.RequiresAuthentication)
+                {
+                    auth.SignOut();
+                }
                 SetState(ClientFlowState.Connecting, "Connecting to the hotel...");
-                if (!SessionManager.Instance.StartClient(result.Session.Connection, _sessionId, auth.Identity?.PlayerId, out string error))
+                if (!SessionManager.Instance.StartClient(result.Session.Connection, _sessionId, playerId, out string error))
                 {
                     LeaveBackendSession();
                     Fail(NetworkErrorCode.ConnectionRefused, error);
@@ -244,6 +255,7 @@ namespace HotelTogether.Networking
         {
             string sessionId = _sessionId;
             _sessionId = null;
+            JoinCode = null;
             if (!string.IsNullOrEmpty(sessionId))
             {
                 _ = LeaveBackendAsync(sessionId);

@@ -61,8 +61,10 @@ namespace HotelTogether.Networking
             NetworkManager.OnClientConnectedCallback += ServerAddPlayer;
             NetworkManager.OnClientDisconnectCallback += ServerRemovePlayer;
 
-            // Clients that connected before this object spawned never raise the connect callback,
-            // so they are added here. ServerAddPlayer skips ids that are already listed.
+            // Each session starts from an empty list, not the last session's players. Clients that
+            // connected before this object spawned never raise the connect callback, so they are
+            // added here. ServerAddPlayer skips ids that are already listed.
+            Players.Clear();
             foreach (ulong clientId in NetworkManager.ConnectedClientsIds)
             {
                 ServerAddPlayer(clientId);

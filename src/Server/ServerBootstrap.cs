@@ -317,7 +317,9 @@ namespace HotelTogether.Server
         {
             if (_stopping) return;
             _stopping = true;
-            if (reason == ShutdownReason.ConfigurationInvalid || reason == ShutdownReason.FatalError)
+            // A server that could not start or run exits non-zero, so an orchestrator can tell.
+            bool failed = reason == ShutdownReason.ConfigurationInvalid || reason == ShutdownReason.FatalError;
+            if (failed)
             {
                 ServerLog.Error("shutdown", because);
             }
@@ -351,7 +353,7 @@ namespace HotelTogether.Server
             }
             _health?.Dispose();
             ServerLog.Event("shutdown", $"exiting ({reason})");
-            Application.Quit();
+            Application.Quit(failed ? 1 : 0);
         }
     }
 }

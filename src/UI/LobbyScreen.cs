@@ -129,7 +129,8 @@ namespace HotelTogether.UI
             int money = economy != null ? economy.Money.Value : 0;
 
             string tier = economy != null ? ShiftCampaign.TierLabel(ShiftCampaign.TierFromReputation(economy.Reputation.Value)) : "1★ Roadside";
-            _summaryText.text = $"Shift {shiftNumber}   |   ${money}   |   {tier}";
+            string joinCode = GameSessionFlow.Instance != null ? GameSessionFlow.Instance.JoinCode : null;
+            _summaryText.text = $"Shift {shiftNumber}   |   ${money}   |   {tier}" + (string.IsNullOrEmpty(joinCode) ? string.Empty : $"   |   code {joinCode}");
 
             if (_campaignText != null)
                 _campaignText.text = "Pick a staff role. Next shift rolls a day modifier and two objectives.";

@@ -59,7 +59,8 @@ namespace HotelTogether.Tests
             game.Do("click CREATE HOTEL");
             if (Expired(game)) return;
             Until(game, () => game.Screen().Contains("Could not connect to the hotel."), "the local server's absence");
-            Assert.Contains("Signed in (legacy guest", game.Screen());
+            // The development identity only minted the join token; it is not left signed in.
+            Assert.Contains("Not signed in", game.Screen());
         }
 
         [Fact]
@@ -74,7 +75,10 @@ namespace HotelTogether.Tests
             game.Do("click CREATE HOTEL");
             if (!Admitted(game)) return;
             server.WaitFor("joined players=1 owner=True");
-            Assert.Contains($"allocated to {ServerId(server)} at 127.0.0.1:{gamePort}", backend.Output);
+            string allocated = backend.WaitFor($"allocated to {ServerId(server)} at 127.0.0.1:{gamePort}");
+            // The creator's staff room shows the join code for friends.
+            string code = allocated.Substring(allocated.IndexOf("(code ") + 6, 6);
+            Until(game, () => game.Screen().Contains("|   code " + code), "the join code");
         }
 
         [Fact]

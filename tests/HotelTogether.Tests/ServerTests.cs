@@ -32,6 +32,7 @@ namespace HotelTogether.Tests
             Assert.Contains("level=error", invalid.WaitFor("event=shutdown msg=\"-max-players 0 is below 1\""));
             invalid.WaitFor("exiting (ConfigurationInvalid)");
             WaitForExit(invalid);
+            Assert.NotEqual(0, invalid.ExitCode);
             Assert.DoesNotContain("game server listening", invalid.Output);
         }
 
@@ -99,16 +100,13 @@ namespace HotelTogether.Tests
                 game.Do("click Back to menu", "click CREATE HOTEL");
                 Admitted(game);
                 server.WaitFor("joined players=1 owner=True");
-            }
-
-            Assert.Contains("That hotel is full. (no seat available)", Refused(Game.NewDataDir(), port, SigningKey));
-            using (var game = new Game(first))
-            using (new Settings("", port))
-            {
-                game.Do("click CREATE HOTEL");
+                // Without a backend a second CREATE HOTEL signs in as the first did; the seat is kept for the player.
+                game.Do("click LEAVE", "click CREATE HOTEL");
                 Admitted(game);
                 server.WaitFor("reconnect=True");
             }
+
+            Assert.Contains("That hotel is full. (no seat available)", Refused(Game.NewDataDir(), port, SigningKey));
             string metrics = new HttpClient().GetStringAsync($"http://127.0.0.1:{health}/metrics").Result;
             Assert.Equal(("3", "2", "1"), (Metric(metrics, "players_rejected_total"), Metric(metrics, "players_admitted_total"), Metric(metrics, "reconnects_total")));
         }

@@ -46,8 +46,11 @@ namespace HotelTogether.Tests
             string lobby = Until(game, "STAFF ROOM", 2f, "key esc", "click END SHIFT (OWNER)");
             Assert.Contains("Player 1  (you)  [owner]  [All-rounder]  not ready", lobby);
 
-            Until(game, "DEV: LOCAL HOST", 2f, "click LEAVE");
+            Until(game, "DEV: LOCAL HOST", 2f, "click ROLE: ALL-ROUNDER", "click LEAVE");
             Assert.False(NetworkManager.Singleton.IsListening);
+            // A second game lists the host afresh, not the last game's row.
+            Assert.Contains("Player 1 joined players=1", game.Do("click DEV: LOCAL HOST", "wait 0.5"));
+            Assert.Contains("Player 1  (you)  [owner]  [All-rounder]  not ready", game.Screen());
         }
 
         [Fact]

@@ -75,5 +75,10 @@ namespace Unity.Netcode
         {
             list.RemoveAt(index);
         }
+
+        public void Clear()
+        {
+            list.Clear();
+        }
     }
 }
