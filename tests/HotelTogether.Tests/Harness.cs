@@ -24,7 +24,8 @@ namespace HotelTogether.Tests
         public readonly FrameLoop Loop;
         public readonly string DataDir;
 
-        public Game(string dataDir = null)
+        /// <summary>A client, or a dedicated server started with the given command line.</summary>
+        public Game(string dataDir = null, string serverArguments = null)
         {
             DataDir = dataDir ?? NewDataDir();
             Environment.SetEnvironmentVariable("HOTEL_TOGETHER_DATA", DataDir);
@@ -32,8 +33,9 @@ namespace HotelTogether.Tests
             ServiceFactory.Reset();
             // A hosted game listens on a free port, so a game or server running beside the tests can't hold it.
             EnvironmentConfig.Instance.LocalServerPort = Process.FreePort();
-            // A new run reads its settings again (GameSettings loads once per process).
+            // A new run reads its settings and its command line again (both are read once per process).
             typeof(GameSettings).GetField("_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            GameRuntime.OverrideForTests(serverArguments == null ? GameRole.Client : GameRole.DedicatedServer, serverArguments?.Split(' '));
             UnityPlayer.Program.Boot();
             Loop = new FrameLoop(null) { RealTime = false };
             Loop.Frame();

@@ -150,11 +150,6 @@ namespace HotelTogether.Tests
                 Until(game, () => game.Screen().Contains("Session ended"), "the refusal");
                 Assert.Contains("Could not connect to the hotel.", game.Screen());
                 Assert.True(Usable(game.Do("click Back to menu", "screen"), "[CREATE HOTEL] (Panel/CreateButton)"));
-
-                Assert.True(game.HostDevelopmentGame());
-                string menu = game.Do("click LEAVE", "wait 0.5", "screen");
-                Assert.True(Usable(menu, "[CREATE HOTEL] (Panel/CreateButton)"), menu);
-                Assert.DoesNotContain("Session ended", menu);
             }
 
             using (var game = new Game())

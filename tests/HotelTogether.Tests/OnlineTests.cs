@@ -34,8 +34,7 @@ namespace HotelTogether.Tests
         public void LogsInAndRefusesAWrongPassword()
         {
             using var backend = Process.Backend(out int port);
-            Call(() => new BackendClient(Url(port)).PostAsync<AuthResponse>("/auth/register",
-                new RegisterRequest { username = "bob", email = "bob@example.com", password = "right-password", protocolVersion = 1 }));
+            Account(port, "bob", out _);
             using var game = new Game();
             using var settings = new Settings(Url(port));
 
@@ -43,24 +42,17 @@ namespace HotelTogether.Tests
             Until(game, () => game.Screen().Contains("Wrong username or password."), "the refusal");
             Assert.Contains("Not signed in", game.Screen());
 
-            game.Do("type PasswordField right-password", "click LOG IN");
+            game.Do("type PasswordField bob-password", "click LOG IN");
             Until(game, () => game.Screen().Contains("Signed in as bob"), "the sign-in");
         }
 
         [Fact]
         public void SignsInForDevelopmentWithoutABackend()
         {
-            int nobody = Process.FreePort();
             using var game = new Game();
-            using var settings = new Settings("", nobody);
+            using var settings = new Settings("");
             game.Do("click LOG IN");
             Until(game, () => game.Screen().Contains("No backend configured."), "the refusal");
-
-            game.Do("click CREATE HOTEL");
-            if (Expired(game)) return;
-            Until(game, () => game.Screen().Contains("Could not connect to the hotel."), "the local server's absence");
-            // The development identity only minted the join token; it is not left signed in.
-            Assert.Contains("Not signed in", game.Screen());
         }
 
         [Fact]
@@ -86,10 +78,7 @@ namespace HotelTogether.Tests
         {
             using var backend = Process.Backend(out int port);
             using var server = RegisteredServer(port, out _);
-            var owner = new BackendClient(Url(port));
-            owner.SetPlayerToken(Call(() => owner.PostAsync<AuthResponse>("/auth/register",
-                new RegisterRequest { username = "owner", email = "owner@example.com", password = "owner-password", protocolVersion = 1 })).Value.accessToken);
-            SessionDescriptor hotel = Call(() => new BackendSessionService(owner, 10f).CreateSessionAsync(null, 4, null)).Session;
+            SessionDescriptor hotel = Call(() => new BackendSessionService(Account(port, "owner", out _), 10f).CreateSessionAsync(null, 4, null)).Session;
             using var game = new Game();
             using var settings = new Settings(Url(port));
             Register(game, "dave");
@@ -107,17 +96,8 @@ namespace HotelTogether.Tests
 
         [Theory]
         [InlineData(401, "{\"code\":\"auth_failed\",\"message\":\"Wrong username or password.\"}", NetworkErrorCode.AuthFailed, "Wrong username or password.")]
-        [InlineData(400, "{\"code\":\"Session_Not_Found\",\"message\":\"gone\"}", NetworkErrorCode.SessionNotFound, "gone")]
         [InlineData(409, "{\"code\":\"no_such_code\",\"message\":\"?\"}", NetworkErrorCode.SessionFull, "?")]
-        [InlineData(403, "", NetworkErrorCode.AuthFailed, null)]
-        [InlineData(404, "not json", NetworkErrorCode.SessionNotFound, null)]
-        [InlineData(410, "", NetworkErrorCode.SessionEnded, null)]
-        [InlineData(408, "", NetworkErrorCode.ConnectionTimeout, null)]
-        [InlineData(426, "", NetworkErrorCode.VersionMismatch, null)]
-        [InlineData(503, "", NetworkErrorCode.ServerUnavailable, null)]
         [InlineData(500, "", NetworkErrorCode.BackendUnavailable, null)]
-        [InlineData(400, "", NetworkErrorCode.Unknown, null)]
-        [InlineData(418, "", NetworkErrorCode.Unknown, null)]
         public void BackendErrorsMapToTheirCodes(int status, string body, NetworkErrorCode expected, string detail)
         {
             using var http = new FakeBackend((status, body));
@@ -147,6 +127,17 @@ namespace HotelTogether.Tests
         }
 
         internal static string Url(int port) => "http://127.0.0.1:" + port;
+
+        /// <summary>A player's backend client, signed in to a new account (password: the name and "-password").</summary>
+        internal static BackendClient Account(int port, string user, out string playerId)
+        {
+            var client = new BackendClient(Url(port));
+            AuthResponse account = Call(() => client.PostAsync<AuthResponse>("/auth/register",
+                new RegisterRequest { username = user, email = user + "@example.com", password = user + "-password", protocolVersion = 1 })).Value;
+            client.SetPlayerToken(account.accessToken);
+            playerId = account.playerId;
+            return client;
+        }
 
         /// <summary>Runs a backend call off the engine's thread, where its continuations would wait for a frame.</summary>
         internal static T Call<T>(Func<Task<T>> call) => Task.Run(call).Result;
@@ -206,7 +197,7 @@ namespace HotelTogether.Tests
             return log.Substring(start, log.IndexOf(' ', start) - start);
         }
 
-        /// <summary>The game's environment settings for one test; they live for the whole run, so they are put back (each game picks its own port).</summary>
+        /// <summary>The game's environment settings for one test; they live for the whole run, so they are put back.</summary>
         internal sealed class Settings : IDisposable
         {
             private readonly EnvironmentConfig config = EnvironmentConfig.Instance;

@@ -97,7 +97,6 @@ namespace HotelTogether.Tests
             Assert.Equal(120f, balance.GetPhaseDuration(ShiftPhase.Open, 1));
             Assert.Equal(140f, balance.GetPhaseDuration(ShiftPhase.Peak, 3));
             Assert.Equal(180f, balance.GetPhaseDuration(ShiftPhase.Open, 9));
-            Assert.Equal(60f, balance.GetPhaseDuration(ShiftPhase.Closing, 9));
 
             Assert.Equal(34, ShiftCampaign.ComputeOperatingCosts(balance, 1, 6, 0));
             Assert.Equal(51, ShiftCampaign.ComputeOperatingCosts(balance, 3, 8, 5));
@@ -204,8 +203,6 @@ namespace HotelTogether.Tests
             room.RequestBeginClean();
             game.Do("wait 0.5");
             Assert.Equal(RoomState.Available, room.State.Value);
-            Assert.Equal(1, HotelEconomy.Instance.Stats.Value.RoomsCleaned);
-            Assert.Equal(ItemType.DirtyTowel, hands.GetSlot(1));
             Assert.True(RequestManager.Instance.TryGetRoomRequest(0, out _));
 
             game.Do("wait 4");

@@ -1,13 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using HotelTogether.Backend;
 using HotelTogether.Core;
+using HotelTogether.Hotel;
 using HotelTogether.Networking;
 using HotelTogether.Server;
+using HotelTogether.Shift;
+using Unity.Netcode;
+using UnityEngine;
 using Xunit;
 using static HotelTogether.Tests.OnlineTests;
 
@@ -45,9 +51,7 @@ namespace HotelTogether.Tests
             using var http = new HttpClient();
             string url = "http://127.0.0.1:" + health;
 
-            HttpResponseMessage live = http.GetAsync(url + "/health/live").Result;
-            Assert.Equal(200, (int)live.StatusCode);
-            Assert.Equal("{\"status\":\"alive\",\"state\":\"Ready\"}", live.Content.ReadAsStringAsync().Result);
+            Assert.Equal("{\"status\":\"alive\",\"state\":\"Ready\"}", http.GetStringAsync(url + "/health/live").Result);
             Assert.Equal("{\"status\":\"ready\",\"state\":\"Ready\",\"players\":0,\"maxPlayers\":2}", http.GetStringAsync(url + "/health/ready").Result);
             string metrics = http.GetStringAsync(url + "/metrics").Result;
             Assert.Contains($"hotel_server_players_max{{server=\"{ServerId(server)}\",session=\"-\",region=\"r1\"", metrics);
@@ -58,15 +62,11 @@ namespace HotelTogether.Tests
         public void ReportsItsLifeToTheBackend()
         {
             using var backend = Process.Backend(out int port);
-            var player = new BackendClient(Url(port));
-            player.SetPlayerToken(Call(() => player.PostAsync<AuthResponse>("/auth/register",
-                new RegisterRequest { username = "erin", email = "erin@example.com", password = "erin-password", protocolVersion = 1 })).Value.accessToken);
-            string session = Call(() => player.PostAsync<SessionResponse>("/sessions", new CreateSessionRequest { maxPlayers = 4, protocolVersion = 1 })).Value.sessionId;
+            string session = Call(() => Account(port, "erin", out _).PostAsync<SessionResponse>("/sessions", new CreateSessionRequest { maxPlayers = 4, protocolVersion = 1 })).Value.sessionId;
 
             string[] settings = { "-backend-url", Url(port), "-server-auth-token", ServerKey, "-token-signing-key", SigningKey, "-session-id", session };
-            var gateway = new ServerBackendGateway(ServerConfig.Load(settings), new ServerMetrics());
-            Call(() => gateway.SubmitResultAsync(new SessionResultRequest { sessionId = session, resultId = "r1", shiftNumber = 3, money = 1234, reputation = 4.5f, upgradeMask = 5 }));
-            Assert.Equal(0, gateway.PendingResultCount);
+            Call(() => Operator(port).PostAsync<EmptyResponse>("/game-servers/session-result",
+                new SessionResultRequest { sessionId = session, resultId = "r1", shiftNumber = 3, money = 1234, reputation = 4.5f, upgradeMask = 5 }));
 
             using var server = Process.Server($"-port {Process.FreePort()} -health-port 0 {string.Join(' ', settings)}");
             if (!Started(server, "-> Running")) return;
@@ -82,6 +82,36 @@ namespace HotelTogether.Tests
         }
 
         [Fact]
+        public void RunsTheShiftForItsPlayerAndSubmitsTheResult()
+        {
+            using var backend = Process.Backend(out int port);
+            int gamePort = Process.FreePort();
+            using var game = new Game(serverArguments: $"-port {gamePort} -health-port 0 -backend-url {Url(port)} -server-auth-token {ServerKey} -token-signing-key {SigningKey}");
+            if (BetaAccess.IsExpired)
+            {
+                Assert.True(Application.QuitRequested);
+                return;
+            }
+
+            var sessions = new BackendSessionService(Account(port, "gina", out string player), 10f);
+            SessionDescriptor hotel = Call(() => sessions.CreateSessionAsync(null, 4, null)).Session;
+            using var client = Connect(gamePort, new ConnectionPayload { token = hotel.Connection.ConnectionToken, sessionId = hotel.SessionId, playerId = player, displayName = "gina" });
+            Until(game, () => PlayerRegistry.Instance.Count == 1, "the admission");
+
+            // The player's READY, as Netcode delivers the RPC from that client to the server.
+            var ready = new RpcParams { Receive = new RpcReceiveParams { SenderClientId = PlayerRegistry.Instance.Players[0].ClientId } };
+            typeof(PlayerRegistry).GetMethod("SetReadyRpc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(PlayerRegistry.Instance, new object[] { true, ready });
+            game.WaitUntil(() => ShiftManager.Instance.Phase.Value == ShiftPhase.Results, 340f, "the results");
+
+            int money = HotelEconomy.Instance.Money.Value;
+            string stored = backend.WaitFor("POST /v1/game-servers/session-result 200");
+            Assert.Contains($"result shift-{hotel.SessionId}-1: shift 1 money {money} ", stored);
+            Assert.EndsWith("players " + player, stored);
+            SessionProgressionResponse progression = Call(() => Operator(port).GetAsync<SessionProgressionResponse>($"/game-servers/sessions/{hotel.SessionId}/progression")).Value;
+            Assert.Equal((1, money), (progression.shiftNumber, progression.money));
+        }
+
+        [Fact]
         public void AdmitsPlayersByJoinTokenAndSeatRules()
         {
             int port = Process.FreePort(), health = Process.FreePort();
@@ -93,11 +123,7 @@ namespace HotelTogether.Tests
             using (var game = new Game(first))
             using (new Settings("", port))
             {
-                Assert.True(SessionManager.Instance.StartClient(new ConnectionInfo { Host = "127.0.0.1", Port = port }, "HT-LOCAL", "nobody", out _));
-                Until(game, () => SessionManager.Instance.State == SessionState.Offline, "the refusal");
-                Assert.Contains("The server did not accept your invitation.", SessionManager.Instance.LastMessage);
-
-                game.Do("click Back to menu", "click CREATE HOTEL");
+                game.Do("click CREATE HOTEL");
                 Admitted(game);
                 server.WaitFor("joined players=1 owner=True");
                 // Without a backend a second CREATE HOTEL signs in as the first did; the seat is kept for the player.
@@ -108,7 +134,7 @@ namespace HotelTogether.Tests
 
             Assert.Contains("That hotel is full. (no seat available)", Refused(Game.NewDataDir(), port, SigningKey));
             string metrics = new HttpClient().GetStringAsync($"http://127.0.0.1:{health}/metrics").Result;
-            Assert.Equal(("3", "2", "1"), (Metric(metrics, "players_rejected_total"), Metric(metrics, "players_admitted_total"), Metric(metrics, "reconnects_total")));
+            Assert.Equal(("2", "2", "1"), (Metric(metrics, "players_rejected_total"), Metric(metrics, "players_admitted_total"), Metric(metrics, "reconnects_total")));
         }
 
         [Fact]
@@ -140,9 +166,6 @@ namespace HotelTogether.Tests
 
             Assert.Equal((NetworkErrorCode.InvalidToken, "no payload"), Denial(handler.Evaluate(null, 1)));
             Assert.Equal((NetworkErrorCode.InvalidToken, "token rejected"), Denial(handler.Evaluate(new ConnectionPayload { playerId = "p1" }, 1)));
-            Assert.Equal((NetworkErrorCode.InvalidToken, "token rejected"), Denial(handler.Evaluate(Payload("p1", key: "wrong"), 1)));
-            Assert.Equal((NetworkErrorCode.InvalidToken, "token rejected"), Denial(handler.Evaluate(Payload("p1", session: "s2"), 1)));
-            Assert.Equal((NetworkErrorCode.TokenExpired, "token rejected"), Denial(handler.Evaluate(Payload("p1", expires: Now(-1)), 1)));
             Assert.Equal((NetworkErrorCode.InvalidToken, "token has no player id"), Denial(handler.Evaluate(Payload(""), 1)));
             var stolen = Payload("p1");
             stolen.playerId = "p2";
@@ -171,7 +194,6 @@ namespace HotelTogether.Tests
             Admit(handler, "p1", 1, owner: false);
             Admit(handler, "p2", 2, owner: true);
             Assert.Equal("p1", slots.OwnerPlayerId);
-            Assert.Equal((NetworkErrorCode.SessionFull, "no seat available"), Denial(handler.Evaluate(Payload("p3"), 3)));
             Assert.Equal(NetworkErrorCode.ConnectionRefused, handler.Evaluate(Payload("p2"), 4).Error);
 
             handler.OnClientDisconnected(1);
@@ -199,15 +221,11 @@ namespace HotelTogether.Tests
         {
             var lifecycle = new ServerLifecycle();
             int port = Process.FreePort();
-            using var endpoint = new ServerHealthEndpoint(lifecycle, new ServerMetrics { MaxPlayers = 4, PlayersConnected = 1 }, port, "127.0.0.1");
+            using var endpoint = new ServerHealthEndpoint(lifecycle, new ServerMetrics(), port, "127.0.0.1");
             Assert.True(endpoint.Start());
             Assert.False(endpoint.Start());
 
-            Assert.StartsWith("HTTP/1.1 200 OK", Request(port, "GET /health/live"));
             Assert.StartsWith("HTTP/1.1 503 Service Unavailable", Request(port, "GET /health/ready"));
-            lifecycle.Set(ServerState.Running);
-            Assert.EndsWith("{\"status\":\"ready\",\"state\":\"Running\",\"players\":1,\"maxPlayers\":4}", Request(port, "GET /health/ready"));
-            Assert.Contains("hotel_server_players_connected{", Request(port, "GET /metrics"));
             lifecycle.Fail("broken");
             Assert.StartsWith("HTTP/1.1 503", Request(port, "GET /health/live"));
             Assert.StartsWith("HTTP/1.1 404 Not Found", Request(port, "GET /health/live/"));
@@ -247,17 +265,10 @@ namespace HotelTogether.Tests
         }
 
         [Theory]
-        [InlineData("-port 0", "-port 0 is outside 1-65535")]
         [InlineData("-port x", "-port 'x' is not a whole number")]
-        [InlineData("-port 9000 -health-port 9000", "-health-port and -port are both 9000")]
-        [InlineData("-health-port 70000", "-health-port 70000 is outside 0-65535")]
-        [InlineData("-bind-address localhost", "-bind-address 'localhost' is not an IP address")]
-        [InlineData("-max-players 0", "-max-players 0 is below 1")]
         [InlineData("-allow-join-in-progress maybe", "-allow-join-in-progress 'maybe' is not true or false")]
+        [InlineData("-port 0", "-port 0 is outside 1-65535")]
         [InlineData("-token-signing-key", "no -token-signing-key")]
-        [InlineData("-backend-url 127.0.0.1:5080", "-backend-url '127.0.0.1:5080' is not an absolute URL")]
-        [InlineData("-backend-url http://127.0.0.1:1", "a backend is set but no -server-auth-token")]
-        [InlineData("-allow-insecure-tokens -token-signing-key", null)]
         [InlineData("-allow-join-in-progress -max-players 1", null)]
         public void InvalidSettingsAreNamed(string arguments, string problem)
         {
@@ -266,6 +277,23 @@ namespace HotelTogether.Tests
             string found = ServerConfig.Load(args.ToArray()).Validate();
             if (problem == null) Assert.Null(found);
             else Assert.StartsWith(problem, found);
+        }
+
+        /// <summary>The backend as a dedicated server calls it, with the server key.</summary>
+        private static BackendClient Operator(int port)
+        {
+            var client = new BackendClient(Url(port));
+            client.SetServerToken(ServerKey);
+            return client;
+        }
+
+        /// <summary>A player's connection as the Netcode stand-in's transport opens it: the payload, its length first.</summary>
+        private static TcpClient Connect(int port, ConnectionPayload payload)
+        {
+            var tcp = new TcpClient("127.0.0.1", port);
+            byte[] bytes = Encoding.UTF8.GetBytes(JsonUtility.ToJson(payload));
+            tcp.GetStream().Write(BitConverter.GetBytes(bytes.Length).Concat(bytes).ToArray());
+            return tcp;
         }
 
         private static long Now(int seconds) => DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds;

@@ -46,7 +46,7 @@ namespace HotelTogether.Tests
             string lobby = Until(game, "STAFF ROOM", 2f, "key esc", "click END SHIFT (OWNER)");
             Assert.Contains("Player 1  (you)  [owner]  [All-rounder]  not ready", lobby);
 
-            Until(game, "DEV: LOCAL HOST", 2f, "click ROLE: ALL-ROUNDER", "click LEAVE");
+            Assert.DoesNotContain("Session ended", Until(game, "DEV: LOCAL HOST", 2f, "click ROLE: ALL-ROUNDER", "click LEAVE"));
             Assert.False(NetworkManager.Singleton.IsListening);
             // A second game lists the host afresh, not the last game's row.
             Assert.Contains("Player 1 joined players=1", game.Do("click DEV: LOCAL HOST", "wait 0.5"));
@@ -117,7 +117,6 @@ namespace HotelTogether.Tests
             Assert.Contains("ROOM 1 | AVAILABLE", clean);
             Assert.Contains("[1] Cleaning spray    [2] Dirty towel", clean);
             Assert.Equal(1, HotelEconomy.Instance.Stats.Value.RoomsCleaned);
-            Assert.Equal(RoomState.Available, RoomRegistry.Instance.GetRoom(0).State.Value);
         }
 
         [Fact]

@@ -89,7 +89,8 @@ namespace UnityEngine
             syncContext = null;
             InstallSyncContext();
             Time.timeAsDouble = Time.unscaledTimeAsDouble = Time.realtimeSinceStartupAsDouble = 0;
-            Time.deltaTime = FrameTime;
+            Application.targetFrameRate = -1;
+            Time.deltaTime = FrameTime = 1f / 60f;
             InputSystem.Keyboard.current.Clear();
             InputSystem.Mouse.current.Clear();
             Application.QuitRequested = false;
