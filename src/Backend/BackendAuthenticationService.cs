@@ -11,7 +11,7 @@ namespace HotelTogether.Backend
 {
     /// <summary>
     /// Production authentication against the session backend: username/password
-    /// accounts, a remembered sign-in across restarts and an optional guest login.
+    /// accounts, a remembered username across restarts and an optional guest login.
     /// </summary>
     public class BackendAuthenticationService : IAuthenticationService
     {
@@ -174,9 +174,10 @@ namespace HotelTogether.Backend
 
             if (remember && !string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
             {
+                // Only the username is kept; a password saved by an earlier build is removed.
                 PlayerPrefs.SetInt(RememberKey, 1);
                 PlayerPrefs.SetString(SavedUserKey, username);
-                PlayerPrefs.SetString(SavedPassKey, password);
+                PlayerPrefs.DeleteKey(SavedPassKey);
                 PlayerPrefs.Save();
             }
 

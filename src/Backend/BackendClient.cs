@@ -150,7 +150,7 @@ namespace HotelTogether.Backend
 
                     return ApiResult<TResponse>.Fail(mapped, detail);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
                 {
                     return ApiResult<TResponse>.Fail(NetworkErrorCode.Cancelled, "Request cancelled.");
                 }

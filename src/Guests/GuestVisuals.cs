@@ -86,6 +86,20 @@ namespace HotelTogether.Guests
             FaceCamera();
         }
 
+        private void OnDestroy()
+        {
+            // The per-object materials that tinting made are not freed with the guest.
+            if (_appliedArchetype < 0) return;
+            if (BodyRenderer != null) Destroy(BodyRenderer.material);
+            if (HeadRenderer != null) Destroy(HeadRenderer.material);
+            if (SecondaryRenderers != null)
+            {
+                foreach (Renderer renderer in SecondaryRenderers)
+                    if (renderer != null) Destroy(renderer.material);
+            }
+            if (_accessory != null) Destroy(_accessory.GetComponent<Renderer>().material);
+        }
+
         private void ApplyArchetypeVisuals()
         {
             int index = Guest.ArchetypeIndex.Value;

@@ -142,7 +142,13 @@ namespace HotelTogether.Hotel
 
         void Update()
         {
-            if (!IsServer || !IsSpawned || !Broken.Value || _repairers.Count == 0)
+            if (!IsServer || !IsSpawned || !Broken.Value)
+            {
+                return;
+            }
+            // A repairer who disconnected sent no end call, so it is dropped before the count.
+            _repairers.RemoveWhere(id => !NetworkManager.ConnectedClients.ContainsKey(id));
+            if (_repairers.Count == 0)
             {
                 return;
             }

@@ -261,10 +261,15 @@ namespace HotelTogether.Networking
             string joinName = session != null ? session.ConsumeApprovedName(clientId) : $"Player {clientId + 1}";
             string playerId = session != null ? session.GetApprovedPlayerId(clientId) : string.Empty;
 
-            // Capped at 16 characters before it goes into the fixed-size FixedString32Bytes name.
+            // Capped at 16 characters, then cut by whole characters to the UTF-8 bytes that the
+            // fixed-size FixedString32Bytes name holds.
             if (joinName.Length > 16)
             {
                 joinName = joinName.Substring(0, 16);
+            }
+            while (System.Text.Encoding.UTF8.GetByteCount(joinName) > FixedString32Bytes.UTF8MaxLengthInBytes)
+            {
+                joinName = joinName.Substring(0, joinName.Length - (char.IsLowSurrogate(joinName[joinName.Length - 1]) ? 2 : 1));
             }
 
             // An owner joiner takes ownership and clears the flag on everyone else. Otherwise the

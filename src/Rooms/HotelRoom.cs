@@ -216,8 +216,9 @@ namespace HotelTogether.Rooms
         {
             if (!IsServer) return;
             // This restores a fresh Empty room at 100: no occupant, no cleaners, prop gone,
-            // fixtures repaired and the door closed. The state is then recomputed from those
-            // values.
+            // fixtures repaired and the door closed. The state is set to Available first, so the
+            // recompute from those values counts no cleaned room.
+            State.Value = RoomState.Available;
             Occupant = null;
             _cleaners.Clear();
             CleanerCount.Value = 0;

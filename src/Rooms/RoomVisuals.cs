@@ -86,11 +86,11 @@ namespace HotelTogether.Rooms
             }
             if (stateText != null)
             {
-                // While cleaning, progress is cleanliness measured against DirtyThreshold, clamped
-                // to 0–100%; Mathf.Max keeps a zero or negative threshold from dividing by zero.
-                // E.g. cleanliness 30 with threshold 60 shows "CLEANING 50%".
+                // While cleaning, progress is cleanliness measured against CleanRequestThreshold
+                // (95), as on the prompt's bar, clamped to 0–100%.
+                // E.g. cleanliness 57 shows "CLEANING 60%".
                 stateText.text = locked ? "CLOSED"
-                    : cleaning ? $"CLEANING {Mathf.RoundToInt(Mathf.Clamp01(Room.Cleanliness.Value / Mathf.Max(1f, HotelRoom.DirtyThreshold)) * 100f)}%"
+                    : cleaning ? $"CLEANING {Mathf.RoundToInt(Mathf.Clamp01(Room.Cleanliness.Value / HotelRoom.CleanRequestThreshold) * 100f)}%"
                     : state == RoomState.Dirty ? "NEEDS CLEANING" : state.ToString().ToUpperInvariant();
                 stateText.color = tint;
             }

@@ -124,9 +124,10 @@ namespace HotelTogether.Server
                     return false;
                 }
 
-                // Reconnect inside the window: the seat is reclaimed.
+                // Reconnect: the seat is reclaimed and held for a new window until the player connects.
                 isReconnect = true;
                 existing.Reconnects++;
+                existing.ReservedUntil = nowSeconds + _reconnectWindowSeconds;
                 existing.DisplayName = string.IsNullOrEmpty(displayName) ? existing.DisplayName : displayName;
                 return true;
             }

@@ -143,8 +143,8 @@ namespace HotelTogether.Shift
         void ServerStartShift()
         {
             if (!IsServer) return;
-            RoomRegistry.Instance?.ServerResetAllRooms();
             HotelEconomy.Instance?.ServerResetStats();
+            RoomRegistry.Instance?.ServerResetAllRooms();
             RequestManager.Instance?.ServerClearAll();
             ChaosEventManager.Instance?.ServerResetForShift();
             GuestSpawner.Instance?.ServerResetForShift();

@@ -85,7 +85,7 @@ namespace HotelTogether.UI
             y -= 56f;
 
             // The discard lets the click handler start the async login without awaiting it.
-            // OnLogin guards its own re-entry with _authBusy.
+            // OnLogin guards its own re-entry with _authBusy and shows its own failures.
             _loginButton = UIFactory.CreateButton(panel, "LoginButton", "LOG IN", UIStyle.ButtonPrimary, () => { _ = OnLogin(); }, 22);
             UIFactory.Place(_loginButton.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(-130f, y), new Vector2(240f, 48f));
 
@@ -195,7 +195,7 @@ namespace HotelTogether.UI
         /// <summary>
         /// Runs every frame and rebuilds button state and account label from scratch, so any change
         /// made to them elsewhere is overwritten on the next tick; the status text only when the
-        /// session flow or session has something to show.
+        /// session flow or session has something new to show.
         /// </summary>
         public override void Tick()
         {
@@ -228,14 +228,14 @@ namespace HotelTogether.UI
                 _devHostButton.interactable = !busy;
             }
 
-            // A non-empty flow status wins over the session's last message. Because this runs
-            // every tick, it also replaces any text written by login, register or the join-code
-            // hint as soon as the flow or session has something to show.
+            // A non-empty flow status wins over the session's last message. It is written only
+            // when it changes, so text written by login, register or the join-code hint stays
+            // until the flow or session has something new to show.
             string status = flow != null && !string.IsNullOrEmpty(flow.StatusText)
                 ? flow.StatusText
                 : (session != null ? session.LastMessage : string.Empty);
             // Once the flow or session has nothing more to show, its last text is cleared once.
-            if (!string.IsNullOrEmpty(status) || _shownStatus != null) _statusText.text = status;
+            if (string.IsNullOrEmpty(status) ? _shownStatus != null : status != _shownStatus) _statusText.text = status;
             _shownStatus = string.IsNullOrEmpty(status) ? null : status;
 
             if (_environmentText != null)
@@ -339,6 +339,11 @@ namespace HotelTogether.UI
                     _statusText.text = result.Detail;
                 }
             }
+            catch (System.Exception exception)
+            {
+                GameLog.Error("[Auth] Sign-in failed: " + exception);
+                _statusText.text = exception.Message;
+            }
             finally
             {
                 _authBusy = false;
@@ -380,6 +385,11 @@ namespace HotelTogether.UI
                     _registerMode = false;
                     ApplyModeUi();
                 }
+            }
+            catch (System.Exception exception)
+            {
+                GameLog.Error("[Auth] Registration failed: " + exception);
+                _statusText.text = exception.Message;
             }
             finally
             {

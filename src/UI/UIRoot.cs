@@ -147,6 +147,14 @@ namespace HotelTogether.UI
             // disconnect or a normal leave.
             bool droppedToLobby = _lastSessionState != SessionState.Offline && state == SessionState.Offline;
             _lastSessionState = state;
+            // Any drop closes the pause menu and brings back the menu music, as a leave does; the
+            // next session's phase then raises its own banner and music cue.
+            if (droppedToLobby)
+            {
+                ClosePause();
+                AudioManager.Instance?.SetMenuMusic();
+                _lastPhase = ShiftPhase.Lobby;
+            }
 
             // A drop with an empty LastMessage stays silent.
             if (droppedToLobby && !string.IsNullOrEmpty(session.LastMessage))
@@ -225,8 +233,8 @@ namespace HotelTogether.UI
                 // Until the ShiftManager is spawned, a live session is treated as sitting in the
                 // lobby, so the lobby screen shows rather than the hud.
                 ShiftPhase phase = shift != null && shift.IsSpawned ? shift.Phase.Value : ShiftPhase.Lobby;
-            // Phases are only compared while connected. Time spent offline does not reset
-            // _lastPhase, so rejoining in the phase last seen raises no banner or music cue.
+            // Phases are only compared while connected; a drop to offline sets _lastPhase back
+            // to Lobby in WatchSession.
             if (phase != _lastPhase)
             {
                 // This runs before _lastPhase is overwritten so the handler still receives the old

@@ -150,6 +150,8 @@ namespace HotelTogether.Tests
                 Until(game, () => game.Screen().Contains("Session ended"), "the refusal");
                 Assert.Contains("Could not connect to the hotel.", game.Screen());
                 Assert.True(Usable(game.Do("click Back to menu", "screen"), "[CREATE HOTEL] (Panel/CreateButton)"));
+                // The menu's own hint is not overwritten by the ended session's text.
+                Assert.Contains("Enter the join code your friend gave you.", game.Do("click JOIN HOTEL", "wait 0.5", "screen"));
             }
 
             using (var game = new Game())

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -44,6 +45,8 @@ namespace HotelTogether.Tests
 
             game.Do("type PasswordField bob-password", "click LOG IN");
             Until(game, () => game.Screen().Contains("Signed in as bob"), "the sign-in");
+            // The sign-in remembers the username alone.
+            Assert.DoesNotContain("bob-password", File.ReadAllText(Path.Combine(game.DataDir, "PlayerPrefs.json")));
         }
 
         [Fact]
@@ -120,6 +123,10 @@ namespace HotelTogether.Tests
             using var once = new FakeBackend((503, ""), (200, "{}"));
             Assert.Equal(NetworkErrorCode.ServerUnavailable, Call(() => new BackendClient(once.Url).PostAsync<AuthResponse>("/auth", null)).Error);
             Assert.Equal(1, once.Requests);
+
+            // A backend slower than the client's timeout is retried, not taken for a cancel.
+            using var slow = new FakeBackend((0, ""), (200, "{\"playerId\":\"p2\"}"));
+            Assert.Equal("p2", Call(() => new BackendClient(slow.Url, TimeSpan.FromSeconds(0.5)).GetAsync<AuthResponse>("/me")).Value?.playerId);
 
             Assert.Equal(NetworkErrorCode.BackendUnavailable, Call(() => new BackendClient("").PostAsync<AuthResponse>("/auth", null)).Error);
             Assert.Equal(NetworkErrorCode.BackendUnavailable,
@@ -221,7 +228,7 @@ namespace HotelTogether.Tests
             }
         }
 
-        /// <summary>A loopback HTTP server giving the listed answers in turn.</summary>
+        /// <summary>A loopback HTTP server giving the listed answers in turn (status 0: no answer).</summary>
         private sealed class FakeBackend : IDisposable
         {
             private readonly HttpListener listener = new HttpListener();
@@ -243,6 +250,7 @@ namespace HotelTogether.Tests
                 {
                     HttpListenerContext context = await listener.GetContextAsync();
                     Interlocked.Increment(ref Requests);
+                    if (answer.status == 0) continue;
                     byte[] bytes = Encoding.UTF8.GetBytes(answer.body);
                     context.Response.StatusCode = answer.status;
                     context.Response.OutputStream.Write(bytes);

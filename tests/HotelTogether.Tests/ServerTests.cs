@@ -207,7 +207,14 @@ namespace HotelTogether.Tests
             Assert.True(back.Approved && back.IsReconnect);
             handler.OnClientConnected(6, "p1");
 
+            // Back after its window lapsed but before the sweep: the seat is held again until it connects.
             handler.OnClientDisconnected(6);
+            now += 60;
+            Assert.True(handler.Evaluate(Payload("p1"), 8).IsReconnect);
+            Assert.Equal(0, slots.ExpireReservations(now));
+            handler.OnClientConnected(8, "p1");
+
+            handler.OnClientDisconnected(8);
             now += 60;
             Assert.Equal(1, slots.ExpireReservations(now));
             Assert.Equal("p2", slots.OwnerPlayerId);
