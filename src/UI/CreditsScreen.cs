@@ -57,7 +57,7 @@ namespace HotelTogether.UI
 
             // The null-conditional means a missing UIRoot makes the back button do nothing rather
             // than throw.
-            UIFactory.Place(UIFactory.CreateButton(dim, "Back", "BACK", UIStyle.ButtonPrimary, () => UIRoot.Instance?.CloseCredits(), 26).transform as RectTransform,
+            UIFactory.Place(UIFactory.CreateButton(dim, "Back", "BACK", UIStyle.ButtonPrimary, () => UIRoot.Instance?.CloseCredits(), 26).transform,
                 new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 66f), new Vector2(320f, 54f));
         }
 

@@ -184,7 +184,7 @@ namespace HotelTogether.UI
             _promptText = UIFactory.CreateText(Root, "Prompt", string.Empty, 32, TextAnchor.MiddleCenter, UIStyle.TextPrimary);
             UIFactory.Place(_promptText.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 210f), new Vector2(1000f, 44f));
 
-            _promptBar = UIFactory.CreateBar(Root, "PromptBar", new Color(0f, 0f, 0f, 0.6f), UIStyle.AccentWarm, out promptBarFill).transform as RectTransform;
+            _promptBar = UIFactory.CreateBar(Root, "PromptBar", new Color(0f, 0f, 0f, 0.6f), UIStyle.AccentWarm, out promptBarFill).rectTransform;
             UIFactory.Place(_promptBar, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 176f), new Vector2(340f, 14f));
             _promptBarFill = promptBarFill;
             _promptBar.gameObject.SetActive(false);

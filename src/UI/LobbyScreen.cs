@@ -54,25 +54,25 @@ namespace HotelTogether.UI
             }
 
             _readyButton = UIFactory.CreateButton(bg, "ReadyButton", "READY", UIStyle.ButtonPrimary, OnReadyPressed, 28);
-            UIFactory.Place((RectTransform)_readyButton.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(-180f, -190f), new Vector2(320f, 62f));
+            UIFactory.Place(_readyButton.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(-180f, -190f), new Vector2(320f, 62f));
             _readyLabel = _readyButton.GetComponentInChildren<Text>();
 
             _startButton = UIFactory.CreateButton(bg, "StartButton", "START SHIFT", UIStyle.ButtonIdle, OnStartPressed, 28);
-            UIFactory.Place((RectTransform)_startButton.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(180f, -190f), new Vector2(320f, 62f));
+            UIFactory.Place(_startButton.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(180f, -190f), new Vector2(320f, 62f));
             _startLabel = _startButton.GetComponentInChildren<Text>();
 
             _roleButton = UIFactory.CreateButton(bg, "RoleButton", "ROLE: ALL-ROUNDER", UIStyle.ButtonIdle, OnRolePressed, 22);
-            UIFactory.Place((RectTransform)_roleButton.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(0f, -270f), new Vector2(420f, 48f));
+            UIFactory.Place(_roleButton.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(0f, -270f), new Vector2(420f, 48f));
             _roleLabel = _roleButton.GetComponentInChildren<Text>();
 
             _campaignText = UIFactory.CreateText(bg, "Campaign", string.Empty, 20, TextAnchor.MiddleCenter, UIStyle.TextMuted);
             UIFactory.Place(_campaignText.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(0f, -330f), new Vector2(900f, 40f));
 
             var leaveButton = UIFactory.CreateButton(bg, "LeaveButton", "LEAVE", UIStyle.ButtonDanger, () => UIRoot.Instance?.LeaveSession(), 24);
-            UIFactory.Place((RectTransform)leaveButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-150f, 60f), new Vector2(280f, 52f));
+            UIFactory.Place(leaveButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-150f, 60f), new Vector2(280f, 52f));
 
             var settingsButton = UIFactory.CreateButton(bg, "SettingsButton", "SETTINGS", UIStyle.ButtonIdle, () => UIRoot.Instance?.OpenSettings(), 24);
-            UIFactory.Place((RectTransform)settingsButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(150f, 60f), new Vector2(280f, 52f));
+            UIFactory.Place(settingsButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(150f, 60f), new Vector2(280f, 52f));
 
             _hintText = UIFactory.CreateText(bg, "Hint", string.Empty, 24, TextAnchor.MiddleCenter, UIStyle.TextMuted);
             UIFactory.Place(_hintText.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 140f), new Vector2(1300f, 40f));

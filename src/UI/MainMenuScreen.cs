@@ -87,14 +87,14 @@ namespace HotelTogether.UI
             // The discard lets the click handler start the async login without awaiting it.
             // OnLogin guards its own re-entry with _authBusy and shows its own failures.
             _loginButton = UIFactory.CreateButton(panel, "LoginButton", "LOG IN", UIStyle.ButtonPrimary, () => { _ = OnLogin(); }, 22);
-            UIFactory.Place(_loginButton.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(-130f, y), new Vector2(240f, 48f));
+            UIFactory.Place(_loginButton.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(-130f, y), new Vector2(240f, 48f));
 
             _registerButton = UIFactory.CreateButton(panel, "RegisterButton", "REGISTER", UIStyle.ButtonIdle, () => { _ = OnRegister(); }, 22);
-            UIFactory.Place(_registerButton.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(130f, y), new Vector2(240f, 48f));
+            UIFactory.Place(_registerButton.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(130f, y), new Vector2(240f, 48f));
             y -= 54f;
 
             _modeToggleButton = UIFactory.CreateButton(panel, "ModeToggle", "Need an account? Register", UIStyle.ButtonIdle, ToggleMode, 18);
-            UIFactory.Place(_modeToggleButton.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(520f, 36f));
+            UIFactory.Place(_modeToggleButton.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(520f, 36f));
             _modeToggleLabel = _modeToggleButton.GetComponentInChildren<Text>();
             y -= 44f;
 
@@ -103,7 +103,7 @@ namespace HotelTogether.UI
             y -= 40f;
 
             _createButton = UIFactory.CreateButton(panel, "CreateButton", "CREATE HOTEL", UIStyle.ButtonPrimary, OnCreate, 26);
-            UIFactory.Place(_createButton.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(540f, 56f));
+            UIFactory.Place(_createButton.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(540f, 56f));
             y -= 64f;
 
             _joinCodeField = UIFactory.CreateInputField(panel, "JoinCodeField", string.Empty, UIStyle.PanelSoft, "Friend's join code");
@@ -111,23 +111,23 @@ namespace HotelTogether.UI
             y -= 52f;
 
             _joinButton = UIFactory.CreateButton(panel, "JoinButton", "JOIN HOTEL", UIStyle.ButtonIdle, OnJoin, 26);
-            UIFactory.Place(_joinButton.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(540f, 52f));
+            UIFactory.Place(_joinButton.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, y), new Vector2(540f, 52f));
 
             // Bottom-of-panel action buttons.
             Button settings = UIFactory.CreateButton(panel, "SettingsButton", "SETTINGS", UIStyle.ButtonIdle,
                 () => { UIRoot.Instance?.OpenSettings(); }, 18);
-            UIFactory.Place(settings.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-180f, 36f), new Vector2(160f, 44f));
+            UIFactory.Place(settings.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-180f, 36f), new Vector2(160f, 44f));
 
             Button credits = UIFactory.CreateButton(panel, "CreditsButton", "CREDITS", UIStyle.ButtonIdle,
                 () => { UIRoot.Instance?.OpenCredits(); }, 18);
-            UIFactory.Place(credits.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 36f), new Vector2(160f, 44f));
+            UIFactory.Place(credits.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 36f), new Vector2(160f, 44f));
 
             Button quit = UIFactory.CreateButton(panel, "QuitButton", "QUIT", UIStyle.ButtonDanger,
                 () => { UIRoot.Instance?.QuitGame(); }, 18);
-            UIFactory.Place(quit.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(180f, 36f), new Vector2(160f, 44f));
+            UIFactory.Place(quit.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(180f, 36f), new Vector2(160f, 44f));
 
             _cancelButton = UIFactory.CreateButton(background, "CancelButton", "CANCEL", UIStyle.ButtonDanger, OnCancel, 22);
-            UIFactory.Place(_cancelButton.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 150f), new Vector2(280f, 44f));
+            UIFactory.Place(_cancelButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 150f), new Vector2(280f, 44f));
             _cancelButton.gameObject.SetActive(false);
 
             _statusText = UIFactory.CreateText(background, "Status", string.Empty, 24, TextAnchor.MiddleCenter, UIStyle.AccentWarm);
@@ -147,11 +147,11 @@ namespace HotelTogether.UI
                 {
                     GameSessionFlow.Instance?.StartDevelopmentHost();
                 }, 18);
-                UIFactory.Place(_devHostButton.transform as RectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(24f, -24f), new Vector2(220f, 40f));
+                UIFactory.Place(_devHostButton.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(24f, -24f), new Vector2(220f, 40f));
             }
 
             Button steamLogin = UIFactory.CreateButton(panel, "SteamButton", "STEAM LOGIN (SOON)", UIStyle.ButtonIdle, OnSteamLogin, 18);
-            UIFactory.Place(steamLogin.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 90f), new Vector2(320f, 40f));
+            UIFactory.Place(steamLogin.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 90f), new Vector2(320f, 40f));
 
             // These run after every widget exists, because both write to fields created above.
             // ApplyModeUi hides the email field and register button in the default login mode.
@@ -178,7 +178,7 @@ namespace HotelTogether.UI
         // greyed-out placeholder hint.
         private static void PlaceField(InputField field, RectTransform panel, float y, string placeholder)
         {
-            UIFactory.Place(field.transform as RectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
+            UIFactory.Place(field.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
                 new Vector2(0f, y), new Vector2(540f, 44f));
 
             Text phText = field.placeholder as Text;

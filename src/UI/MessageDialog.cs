@@ -36,13 +36,13 @@ namespace HotelTogether.UI
             UIFactory.Place(_bodyText.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -96f), new Vector2(620f, 130f));
 
             _primaryButton = UIFactory.CreateButton(panel, "Primary", "OK", UIStyle.ButtonPrimary, OnPrimary, 26);
-            UIFactory.Place(_primaryButton.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(300f, 56f));
+            UIFactory.Place(_primaryButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(300f, 56f));
             _primaryLabel = _primaryButton.GetComponentInChildren<Text>();
 
             _secondaryButton = UIFactory.CreateButton(panel, "Secondary", string.Empty, UIStyle.ButtonIdle, OnSecondary, 26);
             // Starts at the same spot as the primary button; Configure moves both when the
             // secondary button is shown.
-            UIFactory.Place(_secondaryButton.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(300f, 56f));
+            UIFactory.Place(_secondaryButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(300f, 56f));
             _secondaryLabel = _secondaryButton.GetComponentInChildren<Text>();
             _secondaryButton.gameObject.SetActive(false);
         }
@@ -67,12 +67,12 @@ namespace HotelTogether.UI
             {
                 _secondaryLabel.text = secondaryLabel;
                 // Side by side when there are two buttons.
-                UIFactory.Place(_primaryButton.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(160f, 40f), new Vector2(290f, 56f));
-                UIFactory.Place(_secondaryButton.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-160f, 40f), new Vector2(290f, 56f));
+                UIFactory.Place(_primaryButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(160f, 40f), new Vector2(290f, 56f));
+                UIFactory.Place(_secondaryButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-160f, 40f), new Vector2(290f, 56f));
             }
             else
             {
-                UIFactory.Place(_primaryButton.transform as RectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(300f, 56f));
+                UIFactory.Place(_primaryButton.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), new Vector2(300f, 56f));
             }
 
             // A sound plays every time the dialog is configured, including when it is reconfigured

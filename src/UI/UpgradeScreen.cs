@@ -85,7 +85,7 @@ namespace HotelTogether.UI
                 // than the final value of i.
                 int captured = i;
                 Button buy = UIFactory.CreateButton(cardRoot, "Buy", "BUY", UIStyle.ButtonPrimary, () => OnBuy(captured), 22);
-                UIFactory.Place(buy.transform as RectTransform, anchor: new Vector2(1f, 0f), pivot: new Vector2(1f, 0f), anchoredPosition: new Vector2(-20f, 18f), size: new Vector2(180f, 44f));
+                UIFactory.Place(buy.transform, anchor: new Vector2(1f, 0f), pivot: new Vector2(1f, 0f), anchoredPosition: new Vector2(-20f, 18f), size: new Vector2(180f, 44f));
 
                 cardRoot.gameObject.SetActive(false);
                 _cards.Add(new Card
@@ -100,11 +100,11 @@ namespace HotelTogether.UI
             }
 
             _startButton = UIFactory.CreateButton(root, "Start", "START NEXT SHIFT", UIStyle.ButtonPrimary, OnStartNext, 28);
-            UIFactory.Place(_startButton.transform as RectTransform, anchor: new Vector2(0.5f, 0f), pivot: new Vector2(0.5f, 0f), anchoredPosition: new Vector2(0f, 96f), size: new Vector2(460f, 62f));
+            UIFactory.Place(_startButton.transform, anchor: new Vector2(0.5f, 0f), pivot: new Vector2(0.5f, 0f), anchoredPosition: new Vector2(0f, 96f), size: new Vector2(460f, 62f));
             _startLabel = _startButton.GetComponentInChildren<Text>();
 
             Button lobbyButton = UIFactory.CreateButton(root, "Lobby", "BACK TO STAFF ROOM", UIStyle.ButtonIdle, OnReturnToLobby, 22);
-            UIFactory.Place(lobbyButton.transform as RectTransform, anchor: new Vector2(0.5f, 0f), pivot: new Vector2(0.5f, 0f), anchoredPosition: new Vector2(0f, 40f), size: new Vector2(460f, 44f));
+            UIFactory.Place(lobbyButton.transform, anchor: new Vector2(0.5f, 0f), pivot: new Vector2(0.5f, 0f), anchoredPosition: new Vector2(0f, 40f), size: new Vector2(460f, 44f));
 
             _footerText = UIFactory.CreateText(root, "Footer", string.Empty, 20, TextAnchor.MiddleCenter, UIStyle.TextMuted);
             UIFactory.Place(_footerText.rectTransform, anchor: new Vector2(0.5f, 0f), pivot: new Vector2(0.5f, 0f), anchoredPosition: new Vector2(0f, 12f), size: new Vector2(1400f, 30f));
