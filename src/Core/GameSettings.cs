@@ -150,8 +150,7 @@ namespace HotelTogether.Core
         {
             // Guards against an empty names array so the clamp upper bound never goes below 0.
             int names = Mathf.Max(1, QualitySettings.names.Length);
-            int current = Mathf.Clamp(QualitySettings.GetQualityLevel(), 0, names - 1);
-            return current;
+            return Mathf.Clamp(QualitySettings.GetQualityLevel(), 0, names - 1);
         }
 
         /// <summary>Returns the pref unchanged when it names a real tier, otherwise the tier we reset to.</summary>

@@ -118,9 +118,8 @@ namespace HotelTogether.Hotel
             {
                 return;
             }
-            float previous = Reputation.Value;
             // Reputation stays within 0 to 100.
-            Reputation.Value = Mathf.Clamp(previous + delta, 0f, 100f);
+            Reputation.Value = Mathf.Clamp(Reputation.Value + delta, 0f, 100f);
         }
 
         public void ServerResetStats()

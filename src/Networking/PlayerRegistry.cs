@@ -411,8 +411,7 @@ namespace HotelTogether.Networking
                 {
                     for (int i = 0; i < Players.Count; i++)
                     {
-                        PlayerInfo info = Players[i];
-                        if (info.PlayerId.ToString() == slots.OwnerPlayerId)
+                        if (Players[i].PlayerId.ToString() == slots.OwnerPlayerId)
                         {
                             owner = Players[i].ClientId;
                             break;

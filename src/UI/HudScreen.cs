@@ -111,7 +111,6 @@ namespace HotelTogether.UI
 
         private void BuildTopCentre()
         {
-            Image barFill;
             var panel = UIFactory.CreatePanel(Root, "ShiftPanel", UIStyle.Panel);
             UIFactory.Place(panel, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -24f), new Vector2(420f, 92f));
 
@@ -121,9 +120,8 @@ namespace HotelTogether.UI
             _timerText = UIFactory.CreateText(panel, "Timer", "--:--", 36, TextAnchor.MiddleCenter, UIStyle.TextPrimary);
             UIFactory.Place(_timerText.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -44f), new Vector2(400f, 40f));
 
-            UIFactory.Place(UIFactory.CreateBar(panel, "PhaseBar", new Color(0f, 0f, 0f, 0.5f), UIStyle.Accent, out barFill).rectTransform,
+            UIFactory.Place(UIFactory.CreateBar(panel, "PhaseBar", new Color(0f, 0f, 0f, 0.5f), UIStyle.Accent, out _phaseBarFill).rectTransform,
                 new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 8f), new Vector2(380f, 8f));
-            _phaseBarFill = barFill;
         }
 
         // ---------------------------------------------------------------- build: top right
@@ -179,14 +177,11 @@ namespace HotelTogether.UI
 
         private void BuildBottom()
         {
-            Image promptBarFill;
-
             _promptText = UIFactory.CreateText(Root, "Prompt", string.Empty, 32, TextAnchor.MiddleCenter, UIStyle.TextPrimary);
             UIFactory.Place(_promptText.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 210f), new Vector2(1000f, 44f));
 
-            _promptBar = UIFactory.CreateBar(Root, "PromptBar", new Color(0f, 0f, 0f, 0.6f), UIStyle.AccentWarm, out promptBarFill).rectTransform;
+            _promptBar = UIFactory.CreateBar(Root, "PromptBar", new Color(0f, 0f, 0f, 0.6f), UIStyle.AccentWarm, out _promptBarFill).rectTransform;
             UIFactory.Place(_promptBar, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 176f), new Vector2(340f, 14f));
-            _promptBarFill = promptBarFill;
             _promptBar.gameObject.SetActive(false);
 
             var inventoryPanel = UIFactory.CreatePanel(Root, "InventoryPanel", UIStyle.Panel);

@@ -151,10 +151,9 @@ namespace HotelTogether.UI
             // connecting.
             bool canStart = registry != null && registry.IsSpawned && shift != null && shift.IsSpawned;
             bool allReady = registry != null && registry.AllReady;
-            bool localHasIdentity = haveIdentity;
             // In a group only the owner can start, and only once everyone is ready; a solo player
             // needs only a local identity.
-            bool shouldEnable = canStart && localHasIdentity && (soloLobby || (isOwner && allReady));
+            bool shouldEnable = canStart && haveIdentity && (soloLobby || (isOwner && allReady));
             // Before replication, network identity is often missing — still allow start for a solo host.
             if (canStart && soloLobby && nm != null && nm.IsConnectedClient)
                 shouldEnable = true;
