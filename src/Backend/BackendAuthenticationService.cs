@@ -125,13 +125,13 @@ namespace HotelTogether.Backend
             string proof = string.Empty;
             if (_guestProofProvider != null)
             {
-                (string p, string pr) = await _guestProofProvider();
-                if (!string.IsNullOrEmpty(p))
+                (string givenProvider, string givenProof) = await _guestProofProvider();
+                if (!string.IsNullOrEmpty(givenProvider))
                 {
-                    provider = p;
+                    provider = givenProvider;
                 }
 
-                proof = pr;
+                proof = givenProof;
             }
 
             var request = new AuthRequest

@@ -149,8 +149,8 @@ namespace HotelTogether.Core
         private static int DefaultQualityLevel()
         {
             // Guards against an empty names array so the clamp upper bound never goes below 0.
-            int names = Mathf.Max(1, QualitySettings.names.Length);
-            return Mathf.Clamp(QualitySettings.GetQualityLevel(), 0, names - 1);
+            int count = Mathf.Max(1, QualitySettings.names.Length);
+            return Mathf.Clamp(QualitySettings.GetQualityLevel(), 0, count - 1);
         }
 
         /// <summary>Returns the pref unchanged when it names a real tier, otherwise the tier we reset to.</summary>

@@ -464,10 +464,10 @@ namespace HotelTogether.Events
             leak.ServerInitialise(room.RoomIndex);
 
             // A sink-repair request for the room, so the leak has immediate consequences.
-            RequestDefinition cleaning = GameContent.Instance?.GetRequest(RequestType.RepairSink);
-            if (cleaning != null)
+            RequestDefinition sinkRepair = GameContent.Instance?.GetRequest(RequestType.RepairSink);
+            if (sinkRepair != null)
             {
-                RequestManager.Instance?.ServerCreateRequest(cleaning, room.RoomIndex, room.Occupant);
+                RequestManager.Instance?.ServerCreateRequest(sinkRepair, room.RoomIndex, room.Occupant);
             }
 
             return true;

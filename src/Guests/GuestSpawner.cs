@@ -156,9 +156,9 @@ namespace HotelTogether.Guests
             pos += new Vector3(Random.Range(-0.8f, 0.8f), 0f, Random.Range(-0.8f, 0.8f));
 
             GameObject obj = Instantiate(prefab, pos, rot);
-            NetworkObject no = obj.GetComponent<NetworkObject>();
+            NetworkObject networkObject = obj.GetComponent<NetworkObject>();
             Guest guest = obj.GetComponent<Guest>();
-            if (no == null || guest == null)
+            if (networkObject == null || guest == null)
             {
                 GameLog.Error("[Spawner] Guest prefab is missing NetworkObject or Guest.", this);
                 Destroy(obj);
@@ -174,7 +174,7 @@ namespace HotelTogether.Guests
                 archetype = content != null ? content.PickArchetypeIndex(reputation, shiftNumber) : 0;
             }
             guest.ServerSetArchetype(archetype);
-            no.Spawn(true);
+            networkObject.Spawn(true);
 
             _guests.Add(guest);
             return guest;

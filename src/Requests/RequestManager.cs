@@ -246,8 +246,8 @@ namespace HotelTogether.Requests
         {
             // Returns null for id 0 and for guests no longer spawned, so callers must null-check.
             if (networkObjectId == 0 || NetworkManager == null || NetworkManager.SpawnManager == null) return null;
-            if (NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out var no) && no != null)
-                return no.GetComponent<Guest>();
+            if (NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out var networkObject) && networkObject != null)
+                return networkObject.GetComponent<Guest>();
             return null;
         }
 

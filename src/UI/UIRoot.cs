@@ -145,11 +145,11 @@ namespace HotelTogether.UI
             }
             // Any move from a non-offline state to Offline counts, whether it is a rejection, a
             // disconnect or a normal leave.
-            bool droppedToLobby = _lastSessionState != SessionState.Offline && state == SessionState.Offline;
+            bool droppedOffline = _lastSessionState != SessionState.Offline && state == SessionState.Offline;
             _lastSessionState = state;
             // Any drop closes the pause menu and brings back the menu music, as a leave does; the
             // next session's phase then raises its own banner and music cue.
-            if (droppedToLobby)
+            if (droppedOffline)
             {
                 ClosePause();
                 AudioManager.Instance?.SetMenuMusic();
@@ -157,7 +157,7 @@ namespace HotelTogether.UI
             }
 
             // A drop with an empty LastMessage stays silent.
-            if (droppedToLobby && !string.IsNullOrEmpty(session.LastMessage))
+            if (droppedOffline && !string.IsNullOrEmpty(session.LastMessage))
             {
                 ShowMessage("Session ended", session.LastMessage, "Back to menu");
             }
