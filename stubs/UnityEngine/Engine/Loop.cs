@@ -22,8 +22,8 @@ namespace UnityEngine
     {
         private static readonly List<GameObject> objects = new List<GameObject>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-        private static MonoBehaviour[] sorted = Array.Empty<MonoBehaviour>();
-        private static bool sortedDirty;
+        private static MonoBehaviour[] snapshot = Array.Empty<MonoBehaviour>();
+        private static bool snapshotDirty;
         private static readonly List<(Object obj, double due)> pendingDestroys = new List<(Object, double)>();
         private static LoopSyncContext syncContext;
 
@@ -50,7 +50,7 @@ namespace UnityEngine
             InputSystem.Keyboard.current.NextFrame();
             InputSystem.Mouse.current.NextFrame();
 
-            var list = Sorted();
+            var list = Snapshot();
             foreach (var b in list)
             {
                 if (!b.started && b.awoken && b.isActiveAndEnabled)
@@ -61,7 +61,7 @@ namespace UnityEngine
             }
 
             RunPhase(list, m => m.Update);
-            RunPhase(Sorted(), m => m.LateUpdate);
+            RunPhase(Snapshot(), m => m.LateUpdate);
             ProcessDestroys();
         }
 
@@ -84,7 +84,7 @@ namespace UnityEngine
             foreach (var go in objects.Where(g => g.transformRef.parentRef == null).ToList()) DestroyNow(go);
             objects.Clear();
             behaviours.Clear();
-            sortedDirty = true;
+            snapshotDirty = true;
             pendingDestroys.Clear();
             syncContext = null;
             InstallSyncContext();
@@ -117,7 +117,7 @@ namespace UnityEngine
         internal static void RegisterBehaviour(MonoBehaviour b)
         {
             behaviours.Add(b);
-            sortedDirty = true;
+            snapshotDirty = true;
         }
 
         internal static IEnumerable<GameObject> LiveObjects(bool includeInactive) =>
@@ -129,15 +129,15 @@ namespace UnityEngine
             return LiveObjects(includeInactive).SelectMany(g => g.components.ToArray()).OfType<T>().Where(c => !c.destroyed);
         }
 
-        private static MonoBehaviour[] Sorted()
+        private static MonoBehaviour[] Snapshot()
         {
-            if (sortedDirty)
+            if (snapshotDirty)
             {
-                sorted = behaviours.ToArray();
-                sortedDirty = false;
+                snapshot = behaviours.ToArray();
+                snapshotDirty = false;
             }
 
-            return sorted;
+            return snapshot;
         }
 
         private static void RunPhase(MonoBehaviour[] list, Func<Messages, MethodInfo> pick)
@@ -247,7 +247,7 @@ namespace UnityEngine
             {
                 if (mb.awoken) Messages.Call(mb, Messages.Of(mb.GetType()).OnDestroy);
                 behaviours.Remove(mb);
-                sortedDirty = true;
+                snapshotDirty = true;
             }
 
             c.destroyed = true;
