@@ -208,12 +208,12 @@ namespace HotelTogether.Tests
         internal sealed class Settings : IDisposable
         {
             private readonly EnvironmentConfig config = EnvironmentConfig.Instance;
-            private readonly string backendUrl, signingKey;
+            private readonly string previousBackendUrl, previousSigningKey;
 
             public Settings(string backendUrl, int localPort = 0, string signingKey = null)
             {
-                this.backendUrl = config.BackendUrl;
-                this.signingKey = config.LocalTokenSigningKey;
+                previousBackendUrl = config.BackendUrl;
+                previousSigningKey = config.LocalTokenSigningKey;
                 config.BackendUrl = backendUrl;
                 if (localPort > 0) config.LocalServerPort = localPort;
                 config.LocalTokenSigningKey = signingKey ?? SigningKey;
@@ -222,8 +222,8 @@ namespace HotelTogether.Tests
 
             public void Dispose()
             {
-                config.BackendUrl = backendUrl;
-                config.LocalTokenSigningKey = signingKey;
+                config.BackendUrl = previousBackendUrl;
+                config.LocalTokenSigningKey = previousSigningKey;
                 ServiceFactory.Reset();
             }
         }
