@@ -50,7 +50,7 @@ namespace HotelTogether.Core
         private const int MinSupportedHeight = 576;
 
         /// <summary>Display name length limit.</summary>
-        private const int MaxNameLength = 16;
+        public const int MaxNameLength = 16;
 
         /// <summary>Master output scale. 0–1, applied directly to AudioListener.volume.</summary>
         public static float MasterVolume { get; private set; } = 0.9f;

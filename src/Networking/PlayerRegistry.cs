@@ -263,9 +263,9 @@ namespace HotelTogether.Networking
 
             // Capped at 16 characters, then cut by whole characters to the UTF-8 bytes that the
             // fixed-size FixedString32Bytes name holds.
-            if (joinName.Length > 16)
+            if (joinName.Length > GameSettings.MaxNameLength)
             {
-                joinName = joinName.Substring(0, 16);
+                joinName = joinName.Substring(0, GameSettings.MaxNameLength);
             }
             while (System.Text.Encoding.UTF8.GetByteCount(joinName) > FixedString32Bytes.UTF8MaxLengthInBytes)
             {
