@@ -28,8 +28,8 @@ namespace HotelTogether.Core
         }
 
         /// <summary>
-        /// Day-wage for one housekeeping task, scaled by how well the room was left.
-        /// A guest helping out still only earns a modest nudge from satisfaction.
+        /// What a guest pays for the room: the base price, raised by up to satisfactionBonus of it
+        /// at full satisfaction.
         /// </summary>
         public static int ComputeRoomPayment(int basePayment, float satisfaction, float satisfactionBonus)
         {
@@ -42,8 +42,8 @@ namespace HotelTogether.Core
         }
 
         /// <summary>
-        /// Linear guest gratuity. Below the satisfaction threshold nobody tips; at 100 the
-        /// multiplier transforms formerly zero-tip rows into meaningful earnings.
+        /// Linear guest gratuity. Below the satisfaction threshold nobody tips; from there the tip
+        /// rises to maxTip times the multiplier at 100.
         /// </summary>
         public static int ComputeTip(float satisfaction, float threshold, float maxTip, float multiplier)
         {

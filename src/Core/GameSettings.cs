@@ -33,7 +33,7 @@ namespace HotelTogether.Core
 
         private const string KeyFirstLaunchDone = "ht_first_launch_done";
 
-        /// <summary>Effective turn-rate multiplier range for one ownership tick.</summary>
+        /// <summary>Smallest look sensitivity, in degrees per unit of mouse movement.</summary>
         public const float MinSensitivity = 0.01f;
         /// <summary>
         /// Stored and set values are always clamped into 0.01–0.4. The default 0.08 lies inside
@@ -62,15 +62,15 @@ namespace HotelTogether.Core
         public static float SfxVolume { get; private set; } = 0.9f;
 
         /// <summary>
-        /// Multiplier applied to per-event ownership turn budgets before self-clamping.
-        /// A lower value means a heavier wrist for the local player.
+        /// Degrees the view turns per unit of mouse movement.
+        /// A lower value means slower turning for the local player.
         /// </summary>
         public static float LookSensitivity { get; private set; } = 0.08f;
 
-        /// <summary>Vertical look polarity for the owned character's absolute yaw.</summary>
+        /// <summary>Vertical look polarity for the local player's pitch.</summary>
         public static bool InvertY { get; private set; }
 
-        /// <summary>Walking head-bob intensity; gear ownership still forces it off.</summary>
+        /// <summary>Whether the camera bobs while walking.</summary>
         public static bool HeadBobEnabled { get; private set; } = true;
 
         /// <summary>True for a borderless fullscreen window; false for windowed.</summary>
